@@ -16,15 +16,6 @@ namespace PlanetFocus {
         }
 
         private delegate void SettingSetter(bool value);
-
-        private struct DaySideLightResolution {
-            public bool Valid;
-            public string SourceName;
-            public string Method;
-            public string Confidence;
-            public Vector3d IncomingDirection;
-            public float Intensity;
-        }
     }
 
     /// <summary>
