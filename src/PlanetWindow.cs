@@ -642,6 +642,7 @@ namespace PlanetFocus
             UpdateMapInputGuard();
             UpdateMapNativeHoverGuard();
             ProcessPendingAutoFrame();
+            ProcessPendingAutoFrameStabilize();
             ProcessPendingVesselReturnSafety();
             ProcessPendingVesselSurfaceVerify();
             ProcessPendingOrbitingReturnVerify();

@@ -33,7 +33,7 @@ public sealed class GameHost
         Time.realtimeSinceStartup = 0f;
         Time.deltaTime = FrameSeconds;
         InputLockManager.lockStack.Clear();
-        UnityEngine.GUI.Clipboard = "";
+        UnityEngine.GUI.Reset();
 
         GameObject game = Kept(new GameObject("KSP"));
         FlightGlobals.fetch = game.AddComponent<FlightGlobals>();

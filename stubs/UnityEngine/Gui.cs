@@ -209,6 +209,14 @@ namespace UnityEngine
 
         internal static string Clipboard = "";
 
+        /// <summary>A new game: no focus, an empty clipboard, no layout remembered.</summary>
+        public static void Reset()
+        {
+            focusedControl = null;
+            Clipboard = "";
+            GUILayoutUtility.Forget();
+        }
+
         /// <summary>Called by the host before each event's OnGUI pass.</summary>
         public static void BeginEvent(Event current)
         {

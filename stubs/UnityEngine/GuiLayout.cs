@@ -41,6 +41,11 @@ namespace UnityEngine
         private const float DefaultHeight = 20f;
         private const float ScrollbarWidth = 16f;
 
+        internal static void Forget()
+        {
+            memory.Clear();
+        }
+
         internal static void Reset(int windowId, Rect rect, GUIStyle style)
         {
             passes.Clear();
