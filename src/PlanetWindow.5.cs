@@ -382,7 +382,7 @@ namespace PlanetFocus
             CelestialBody endBranch=FindDeltaVChildUnderParent(end,commonParent);
             // When both bodies sit under the same child of the common parent, or one of them is
             // the parent itself, the Hohmann model between siblings does not apply.
-            if (startBranch==null||endBranch==null||startBranch==endBranch)
+            if (startBranch==null||endBranch==null||startBranch==endBranch||startBranch==commonParent||endBranch==commonParent)
                 return EstimateSameBranchTransfer(start,end);
             if (startBranch.orbit==null||endBranch.orbit==null||commonParent.gravParameter<=0.0) return double.NaN;
             // The branches are the direct children of the common parent, so their semi-major axes
@@ -407,7 +407,7 @@ namespace PlanetFocus
         {
             if (body==null||parent==null) return null;
             // If the body is the parent itself, the parent is returned. EstimateCrossOrbitTransfer
-            // then finds a missing or equal branch and takes the same-branch path.
+            // then finds the parent as a branch and takes the same-branch path.
             if (body==parent) return parent;
             CelestialBody current=body;
             int guard=0;

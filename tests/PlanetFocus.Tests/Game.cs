@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -51,7 +52,11 @@ namespace PlanetFocus.Tests
         /// <summary>Starts the game with settings.cfg holding the given lines over the defaults.</summary>
         protected void Start(string system = null, params string[] settings)
         {
-            Clean();
+            Directory.CreateDirectory(PluginData);
+            foreach (string file in Directory.GetFiles(PluginData))
+            {
+                File.Delete(file);
+            }
             File.WriteAllLines(Settings, Defaults.Concat(settings));
             Boot(system);
         }
@@ -64,13 +69,17 @@ namespace PlanetFocus.Tests
             host.Frames(0.1f);
         }
 
+        /// <summary>Removes what a test left in the game folder; the art stays.</summary>
         protected static void Clean()
         {
-            Directory.CreateDirectory(PluginData);
-            foreach (string file in Directory.GetFiles(PluginData))
+            foreach (string directory in Directory.GetDirectories(Path.Combine(Root, "GameData")).Concat(Directory.GetDirectories(Path.Combine(Root, "GameData", "PlanetFocus"))))
             {
-                File.Delete(file);
+                if (Path.GetFileName(directory) != "PlanetFocus" && Path.GetFileName(directory) != "Textures")
+                {
+                    Directory.Delete(directory, true);
+                }
             }
+            Directory.CreateDirectory(PluginData);
         }
 
         private static readonly string[] Defaults =
@@ -86,6 +95,48 @@ namespace PlanetFocus.Tests
         protected static string Log { get { return File.ReadAllText(Path.Combine(PluginData, "PlanetFocus.log")); } }
         protected static string[] SettingsLines { get { return File.ReadAllLines(Settings); } }
 
+        /// <summary>Writes a blank PNG image of that size.</summary>
+        protected static void Png(string path, int width, int height)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            MemoryStream pixels = new MemoryStream();
+            using (ZLibStream zlib = new ZLibStream(pixels, CompressionLevel.Fastest))
+            {
+                zlib.Write(new byte[(width * 4 + 1) * height]);
+            }
+            using (FileStream file = File.Create(path))
+            {
+                file.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+                Chunk(file, "IHDR", Concat(BigEndian(width), BigEndian(height), new byte[] { 8, 6, 0, 0, 0 }));
+                Chunk(file, "IDAT", pixels.ToArray());
+                Chunk(file, "IEND", new byte[0]);
+            }
+        }
+
+        private static void Chunk(Stream file, string type, byte[] data)
+        {
+            byte[] typed = Concat(System.Text.Encoding.ASCII.GetBytes(type), data);
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in typed)
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            file.Write(BigEndian(data.Length));
+            file.Write(typed);
+            file.Write(BigEndian((int)~crc));
+        }
+
+        private static byte[] BigEndian(int value)
+        {
+            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+        }
+
+        private static byte[] Concat(params byte[][] parts)
+        {
+            return parts.SelectMany(p => p).ToArray();
+        }
+
         protected bool Shows(string text)
         {
             return host.Find(text) != null;
@@ -97,6 +148,7 @@ namespace PlanetFocus.Tests
             {
                 host.Quit();
             }
+            Clean();
         }
     }
 }
