@@ -11,7 +11,6 @@ public class ConfigNode
     private readonly List<KeyValuePair<string, string>> values = new List<KeyValuePair<string, string>>();
     private readonly List<ConfigNode> nodes = new List<ConfigNode>();
 
-    public ConfigNode() { }
     public ConfigNode(string name) { this.name = name; }
 
     public string GetValue(string key)

@@ -25,7 +25,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum TextClipping { Overflow, Clip }
 
     public class Event
     {
@@ -82,15 +81,8 @@ namespace UnityEngine
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap;
-        public bool richText;
-        public TextClipping clipping;
         public ImagePosition imagePosition;
         public float fixedWidth;
-        public float fixedHeight;
-        public bool stretchWidth = true;
-        public bool stretchHeight;
-        public string name = "";
 
         public GUIStyle() { }
 
@@ -109,15 +101,8 @@ namespace UnityEngine
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
             alignment = other.alignment;
-            wordWrap = other.wordWrap;
-            richText = other.richText;
-            clipping = other.clipping;
             imagePosition = other.imagePosition;
             fixedWidth = other.fixedWidth;
-            fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth;
-            stretchHeight = other.stretchHeight;
-            name = other.name;
         }
 
         private static GUIStyleState Copy(GUIStyleState state)
@@ -143,14 +128,12 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle { padding = new RectOffset(2, 2, 2, 2) };
         public GUIStyle toggle = new GUIStyle();
         public GUIStyle textField = new GUIStyle();
-        public GUIStyle window = new GUIStyle();
         public GUIStyle verticalScrollbar = new GUIStyle { fixedWidth = 15f };
     }
 
     public class GUIContent
     {
         public string text = "";
-        public Texture image;
 
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
@@ -160,7 +143,7 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption
     {
-        internal enum Kind { Width, Height, MinWidth, MinHeight, MaxWidth, MaxHeight, ExpandWidth, ExpandHeight }
+        internal enum Kind { Width, Height, MinWidth, MinHeight, MaxHeight, ExpandWidth, ExpandHeight }
 
         internal readonly Kind kind;
         internal readonly float value;
@@ -200,7 +183,6 @@ namespace UnityEngine
         public static Matrix4x4 matrix = Matrix4x4.identity;
         public static Color color = Color.white;
         public static Color backgroundColor = Color.white;
-        public static Color contentColor = Color.white;
         public static bool enabled = true;
         public static GUISkin skin = new GUISkin();
 
@@ -343,25 +325,20 @@ namespace UnityEngine
             Pop();
         }
 
-        private static readonly Stack<KeyValuePair<Rect, Rect>> scrollViews = new Stack<KeyValuePair<Rect, Rect>>();
-        private static readonly Stack<Vector2[]> scrollValues = new Stack<Vector2[]>();
-
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
         {
             scrollPosition = ScrollWheel(position, scrollPosition, viewRect.height);
-            scrollViews.Push(new KeyValuePair<Rect, Rect>(position, viewRect));
             Push(position.position - scrollPosition, position);
             return scrollPosition;
         }
 
         public static void EndScrollView()
         {
-            scrollViews.Pop();
             Pop();
         }
 
         /// <summary>A wheel event over the view scrolls it, 20 pixels a step of delta.</summary>
-        internal static Vector2 ScrollWheel(Rect position, Vector2 scrollPosition, float contentHeight)
+        private static Vector2 ScrollWheel(Rect position, Vector2 scrollPosition, float contentHeight)
         {
             Event current = Event.current;
             if (current != null && current.type == EventType.ScrollWheel && Hit(current, position))
@@ -373,25 +350,11 @@ namespace UnityEngine
             return scrollPosition;
         }
 
-        internal static void PushScroll(Rect position, Vector2 scrollPosition)
-        {
-            Push(position.position - scrollPosition, position);
-        }
-
-        internal static void PopScroll()
-        {
-            Pop();
-        }
-
         public static void Box(Rect position, GUIContent content, GUIStyle style)
         {
             Record("Box", position, content != null ? content.text : "");
         }
 
-        public static void Box(Rect position, string text, GUIStyle style)
-        {
-            Record("Box", position, text);
-        }
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
@@ -405,10 +368,6 @@ namespace UnityEngine
             return Clicked(position);
         }
 
-        public static bool Button(Rect position, string text)
-        {
-            return Button(position, text, skin.button);
-        }
 
         public static void Label(Rect position, string text)
         {

@@ -21,8 +21,6 @@ namespace UnityEngine
             public float fixedTotal;
             public int flexibleCount;
             public int key;
-            public bool scroll;
-            public Vector2 scrollPosition;
         }
 
         private sealed class Pass
@@ -37,6 +35,7 @@ namespace UnityEngine
         private static Pass pass;
         // Per group, from the previous pass: fixed width taken, flexible children, content height.
         private static readonly Dictionary<int, float[]> memory = new Dictionary<int, float[]>();
+        private static readonly Stack<Rect> scrollViewRects = new Stack<Rect>();
 
         private const float DefaultHeight = 20f;
         private const float ScrollbarWidth = 16f;
@@ -81,7 +80,6 @@ namespace UnityEngine
             public float? width;
             public float? height;
             public float minWidth;
-            public float maxWidth;
             public float minHeight;
             public float maxHeight;
             public bool? expandWidth;
@@ -90,9 +88,8 @@ namespace UnityEngine
 
         private static Size Read(GUILayoutOption[] options, GUIStyle style)
         {
-            Size size = new Size { maxWidth = float.MaxValue, maxHeight = float.MaxValue };
+            Size size = new Size { maxHeight = float.MaxValue };
             if (style != null && style.fixedWidth > 0f) size.width = style.fixedWidth;
-            if (style != null && style.fixedHeight > 0f) size.height = style.fixedHeight;
             if (options == null) return size;
             foreach (GUILayoutOption option in options)
             {
@@ -101,7 +98,6 @@ namespace UnityEngine
                     case GUILayoutOption.Kind.Width: size.width = option.value; break;
                     case GUILayoutOption.Kind.Height: size.height = option.value; break;
                     case GUILayoutOption.Kind.MinWidth: size.minWidth = option.value; break;
-                    case GUILayoutOption.Kind.MaxWidth: size.maxWidth = option.value; break;
                     case GUILayoutOption.Kind.MinHeight: size.minHeight = option.value; break;
                     case GUILayoutOption.Kind.MaxHeight: size.maxHeight = option.value; break;
                     case GUILayoutOption.Kind.ExpandWidth: size.expandWidth = option.value != 0f; break;
@@ -146,7 +142,7 @@ namespace UnityEngine
             {
                 width = group.rect.width;
             }
-            width = Mathf.Max(size.minWidth, Mathf.Min(size.maxWidth, width));
+            width = Mathf.Max(size.minWidth, width);
 
             Rect rect;
             if (group.horizontal)
@@ -226,7 +222,7 @@ namespace UnityEngine
             pass.group = group;
         }
 
-        internal static Rect EndGroup()
+        internal static void EndGroup()
         {
             Group group = pass.group;
             memory[group.key] = new float[] { group.fixedTotal, group.flexibleCount, group.horizontal ? group.extent : group.cursor };
@@ -235,7 +231,6 @@ namespace UnityEngine
             Rect rect = new Rect(group.rect.x - group.padding.left, group.rect.y - group.padding.top, group.rect.width + group.padding.horizontal, height);
             pass.group = group.parent;
             Advance(rect);
-            return rect;
         }
 
         internal static Vector2 BeginScroll(Vector2 scrollPosition, GUILayoutOption[] options)
@@ -247,40 +242,25 @@ namespace UnityEngine
             int key = pass.windowId * 100000 + ++pass.counter;
             float[] last;
             float contentHeight = memory.TryGetValue(key, out last) ? last[2] : 0f;
-            scrollPosition = GUI.ScrollWheel(view, scrollPosition, contentHeight);
-            GUI.PushScroll(view, scrollPosition);
+            scrollPosition = GUI.BeginScrollView(view, scrollPosition, new Rect(0f, 0f, view.width, contentHeight), false, true);
             pass.group = new Group
             {
                 parent = parent,
                 rect = new Rect(0f, 0f, view.width - ScrollbarWidth, 0f),
                 padding = new RectOffset(),
-                key = key,
-                scroll = true,
-                scrollPosition = view.position
+                key = key
             };
-            pass.group.fixedHeight = null;
             scrollViewRects.Push(view);
             return scrollPosition;
         }
-
-        private static readonly Stack<Rect> scrollViewRects = new Stack<Rect>();
 
         internal static void EndScroll()
         {
             Group group = pass.group;
             memory[group.key] = new float[] { 0f, 0f, group.cursor };
-            GUI.PopScroll();
+            GUI.EndScrollView();
             pass.group = group.parent;
-            Rect view = scrollViewRects.Pop();
-            if (pass.group.horizontal)
-            {
-                pass.group.extent = Mathf.Max(pass.group.extent, view.height);
-                pass.lastRect = view;
-            }
-            else
-            {
-                Advance(view);
-            }
+            Advance(scrollViewRects.Pop());
         }
 
         public static Rect GetLastRect()
@@ -343,10 +323,6 @@ namespace UnityEngine
             GUI.Label(GUILayoutUtility.Place(new GUIContent(text), style, options), text, style);
         }
 
-        public static void Label(string text, params GUILayoutOption[] options)
-        {
-            Label(text, GUI.skin.label, options);
-        }
 
         public static void Label(GUIContent content, params GUILayoutOption[] options)
         {

@@ -57,11 +57,6 @@ namespace UnityEngine
             Live.Remove(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            Destroy(obj);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
             Component component = target as Component;
@@ -110,7 +105,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool keptOnLoad;
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -215,8 +209,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public void SetParent(Transform value) { parent = value; }
     }
 
     /// <summary>
@@ -334,7 +326,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; set; }
-        public static float time { get { return unscaledTime; } }
         public static float deltaTime { get; set; }
         public static float unscaledDeltaTime { get { return deltaTime; } }
         public static float realtimeSinceStartup { get; set; }

@@ -62,11 +62,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
-
         public void SetPixels(Color[] colors)
         {
             Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
