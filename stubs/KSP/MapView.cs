@@ -56,16 +56,6 @@ public class PlanetariumCamera : MonoBehaviour
         Place();
     }
 
-    /// <summary>The mouse wheel zooms the map, scaled by zoomScaleFactor.</summary>
-    private void Update()
-    {
-        float wheel = Input.GetAxis("Mouse ScrollWheel");
-        if (wheel != 0f && MapView.MapIsEnabled && zoomScaleFactor > 0f)
-        {
-            SetDistance(distance * Mathf.Pow(1f + zoomScaleFactor, -wheel * 10f));
-        }
-    }
-
     private void LateUpdate()
     {
         Place();

@@ -19,6 +19,17 @@ namespace PlanetFocus.Tests
             host.Click("EXP");
         }
 
+        /// <summary>Opens the explorer after focusing a planet of the second star.</summary>
+        private void OpenOnSecondStar()
+        {
+            Start(Stock + SecondStar);
+            host.ToggleMap();
+            host.Click("Rechercher...");
+            host.Type("ber");
+            host.Click("Ber");
+            host.Click("EXP");
+        }
+
         private void OpenDeltaV(string system = null)
         {
             OpenExplorer(system);
@@ -50,12 +61,7 @@ namespace PlanetFocus.Tests
         [Fact]
         public void TheAtlasShowsTheSelectedSystemSelectsANodeAndChangesSystem()
         {
-            Start(Stock + SecondStar);
-            host.ToggleMap();
-            host.Click("Rechercher...");
-            host.Type("ber");
-            host.Click("Ber");
-            host.Click("EXP");
+            OpenOnSecondStar();
             Assert.True(Shows("KCALBELOH"));
             host.Click(">");
             host.Frames(1f);
@@ -207,12 +213,7 @@ namespace PlanetFocus.Tests
         {
             Png(Path.Combine(Maps, "Kcalbeloh dv Map - Dark.png"), 400, 300);
             Png(Path.Combine(Maps, "Kcalbeloh dv Map - Bright.png"), 400, 300);
-            Start(Stock + SecondStar);
-            host.ToggleMap();
-            host.Click("Rechercher...");
-            host.Type("ber");
-            host.Click("Ber");
-            host.Click("EXP");
+            OpenOnSecondStar();
             host.Click("Δv MAP");
             Assert.Contains("Key=kcalbeloh_dark_source", Log);
             host.Click("SOMBRE");

@@ -58,5 +58,17 @@ namespace PlanetFocus.Tests
             host.ToggleMap();
             Assert.True(Shows("SYSTÈME SUN"));
         }
+
+        [Fact]
+        public void SavedSettingsAreNormalizedOnLoad()
+        {
+            Start(null, "WindowWidth=120", "UIScale=2", "FavoriteSortMode=bogus", "Favorite=Mun", "ToggleKey=?", "Visible=maybe");
+            Assert.Equal(300f, Config.WindowRect.width);
+            Assert.Equal(1.5f, Config.UiScale);
+            Assert.Equal("System", Config.FavoriteSortMode);
+            Assert.Equal(new[] { "Mun" }, Config.FavoriteOrder);
+            Assert.Equal(KeyCode.P, Config.ToggleKey);
+            Assert.True(Config.WindowVisible);
+        }
     }
 }
