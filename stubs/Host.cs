@@ -122,7 +122,6 @@ public sealed class GameHost
             double tilt = inclination * Math.PI / 180d;
             body.orbit = new Orbit
             {
-                referenceBody = body.referenceBody,
                 semiMajorAxis = sma,
                 eccentricity = words.ContainsKey("ecc") ? Number(words["ecc"]) : 0d,
                 inclination = inclination,

@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class Orbit
 {
-    public CelestialBody referenceBody;
     public double semiMajorAxis;
     public double eccentricity;
     public double inclination;
