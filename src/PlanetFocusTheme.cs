@@ -8,6 +8,9 @@ namespace PlanetFocus
 
         private static bool initialized = false;
 
+        // The fallback textures of the last ApplyTheme, destroyed when the next one replaces them.
+        private static readonly System.Collections.Generic.List<Texture2D> fallbackTextures = new System.Collections.Generic.List<Texture2D>();
+
         public static Texture2D RaccoonTexture;
         public static Texture2D RaccoonHoverTexture;
         public static Texture2D SearchTexture;
@@ -273,11 +276,16 @@ namespace PlanetFocus
 
         /// <summary>
         /// Rebuilds every panel style and the explorer palette for the given theme. Each call
-        /// creates new 1x1 fallback textures for any missing theme image.
+        /// creates new 1x1 fallback textures for any missing theme image and destroys those of
+        /// the previous call.
         /// </summary>
         public static void ApplyTheme(string requestedTheme)
         {
             string themeName = NormalizeThemeName(requestedTheme);
+
+            foreach (Texture2D oldTexture in fallbackTextures)
+                Object.Destroy(oldTexture);
+            fallbackTextures.Clear();
 
             // Writes the normalised key back, so an unknown or differently cased name in the
             // config is replaced by the canonical one, or by MissionControl.
@@ -578,8 +586,9 @@ namespace PlanetFocus
         }
 
         /// <summary>
-        /// Like LoadThemeTexture but silent, and it returns the given texture instead of creating
-        /// one, so the result can be null.
+        /// Like LoadThemeTexture but silent, and it returns the base icon of the same name instead
+        /// of creating one, so a theme without the image keeps none of the previous theme's and
+        /// the result can be null.
         /// </summary>
         private static Texture2D LoadThemeOptionalTexture(string themeName, string fileName, Texture2D fallbackTexture)
         {
@@ -595,7 +604,7 @@ namespace PlanetFocus
             if (texture != null)
                 return texture;
 
-            return fallbackTexture;
+            return GameDatabase.Instance.GetTexture(TexturePath + cleanFileName, false);
         }
 
         private static Texture2D LoadTexture(string textureName, Color fallbackColor)
@@ -623,6 +632,7 @@ namespace PlanetFocus
             texture.SetPixel(0, 0, color);
             texture.Apply();
             texture.hideFlags = HideFlags.HideAndDontSave;
+            fallbackTextures.Add(texture);
             return texture;
         }
 

@@ -432,8 +432,9 @@ namespace PlanetFocus
                 return;
             }
             // The stored height is always 410 whatever the current height, since the live height
-            // is recomputed from the visible sections.
-            Rect savedRect = new Rect(windowRect.x, windowRect.y, windowRect.width, 410f);
+            // is recomputed from the visible sections. While settings force their 300 width, the
+            // saved width is kept so it can be restored when they close.
+            Rect savedRect = new Rect(windowRect.x, windowRect.y, settingsOpen ? Config.WindowRect.width : windowRect.width, 410f);
             windowRectSavePending = false;
             if (!(savedRect == Config.WindowRect))
             {

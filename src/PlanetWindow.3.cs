@@ -210,7 +210,7 @@ namespace PlanetFocus
             bool hovered = closeRect.Contains(Event.current.mousePosition);
             if (hovered)
             {
-                DrawTitleBarHoverBackground(closeRect, new Color(0.45f, 0.08f, 0.08f, ExplorerNavigationPulseDuration));
+                DrawTitleBarHoverBackground(closeRect, new Color(0.45f, 0.08f, 0.08f, 0.82f));
             }
 
             // The invisible button is drawn before the icon so the icon renders above the hover

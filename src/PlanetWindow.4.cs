@@ -50,7 +50,7 @@ namespace PlanetFocus
             if (closeRect.Contains(Event.current.mousePosition))
                 DrawTitleBarHoverBackground(
                     closeRect,
-                    new Color(0.45f, 0.08f, 0.08f, ExplorerNavigationPulseDuration));
+                    new Color(0.45f, 0.08f, 0.08f, 0.82f));
 
             bool close = GUI.Button(
                 closeRect,

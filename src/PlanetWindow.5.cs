@@ -93,7 +93,7 @@ namespace PlanetFocus
                 bool hasRememberedZoom=deltaVMapZoomByView.TryGetValue(currentViewKey,out rememberedZoom);
                 bool hasRememberedPan=deltaVMapPanByView.TryGetValue(currentViewKey,out rememberedPan);
                 // The saved state is restored only when both zoom and pan were saved. With no
-                // texture and no saved state, the previous zoom and pan are carried over.
+                // texture and no saved state, the reframe waits for the texture.
                 if (hasRememberedZoom && hasRememberedPan)
                 {
                     deltaVMapZoom=rememberedZoom;
@@ -104,8 +104,11 @@ namespace PlanetFocus
                     deltaVMapPan=Vector2.zero;
                     deltaVMapZoom=CalculateDeltaVMapReadingZoom(viewport,texture,sourceUv);
                 }
-                deltaVMapAutoFramePending=false;
-                deltaVLastMapKey=currentViewKey;
+                if (texture!=null || (hasRememberedZoom && hasRememberedPan))
+                {
+                    deltaVMapAutoFramePending=false;
+                    deltaVLastMapKey=currentViewKey;
+                }
             }
             if (GUI.Button(fitRect,"AJUSTER",PlanetFocusTheme.ExplorerButton))
             {

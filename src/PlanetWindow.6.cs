@@ -255,9 +255,7 @@ namespace PlanetFocus
             Vector2 previous = new Vector2(center.x + radiusX, center.y);
             for (int step = 1; step <= 48; step++)
             {
-                // This uses RaccoonSize as the divisor for the angle step, while the loop itself
-                // runs 48 steps.
-                float radians = (step * 360f / RaccoonSize) * Mathf.Deg2Rad;
+                float radians = (step * 360f / 48f) * Mathf.Deg2Rad;
                 Vector2 point = new Vector2(center.x + Mathf.Cos(radians) * radiusX, center.y + Mathf.Sin(radians) * radiusY);
                 DrawExplorerLine(previous, point, 1f);
                 previous = point;

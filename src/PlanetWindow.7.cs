@@ -491,7 +491,9 @@ namespace PlanetFocus
         {
             GameObject previewObject = null;
             RenderTexture texture = null;
-            RenderTexture previousTarget = null;
+            // The previous active target is captured first, so the finally block restores it on
+            // every path, early returns included.
+            RenderTexture previousTarget = RenderTexture.active;
 
             try
             {
@@ -568,8 +570,6 @@ namespace PlanetFocus
 
                 explorerPreviewCamera.targetTexture = texture;
                 explorerPreviewCamera.Render();
-                // The previous active target is captured so the finally block can restore it.
-                previousTarget = RenderTexture.active;
                 RenderTexture.active = texture;
 
                 Texture2D output = new Texture2D(textureSize, textureSize, TextureFormat.RGBA32, false);

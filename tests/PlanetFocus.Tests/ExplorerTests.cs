@@ -130,6 +130,13 @@ namespace PlanetFocus.Tests
             Assert.Contains(host.Screen, d => d.Text.StartsWith("ESTIMÉ") && d.Text.Contains("transfert 98 m/s"));
             host.Click("×");
 
+            host.Click("DÉPART  choisir");
+            host.Click("Duna");
+            host.Click("DESTINATION  choisir");
+            host.Click("Ike");
+            Assert.Contains(host.Screen, d => d.Text.StartsWith("ESTIMÉ") && d.Text.Contains("transfert 55 m/s"));
+            host.Click("×");
+
             host.Click("Duna");
             Assert.Contains("DELTAV_FOCUS_AUTOROUTE | Start=Kerbin | End=Duna", Log);
             Assert.StartsWith("Kerbin  →  Duna", Route());

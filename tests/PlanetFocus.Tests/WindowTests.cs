@@ -132,6 +132,17 @@ namespace PlanetFocus.Tests
         }
 
         [Fact]
+        public void AMoveWhileSettingsAreOpenKeepsTheSavedWidth()
+        {
+            OpenMap("WindowWidth=360");
+            host.Click("settings_18");
+            host.Drag(150f, 220f, 100f, 50f);
+            host.Click("settings_18");
+            Assert.Contains("WindowX=120", SettingsLines);
+            Assert.Contains("WindowWidth=360", SettingsLines);
+        }
+
+        [Fact]
         public void TheRaccoonOpensAndClosesTheLegend()
         {
             OpenMap();
