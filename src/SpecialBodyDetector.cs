@@ -3,21 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 namespace PlanetFocus {
-    public partial class PlanetWindow : MonoBehaviour {
-        /// <summary>
-        /// One ranked search hit, with the labels shown beside the body in the result list.
-        /// </summary>
-        private sealed class SmartSearchResult {
-            public CelestialBody Body;
-            public int Score;
-            public string TypeLabel;
-            public string SystemName;
-            public string ParentName;
-        }
-
-        private delegate void SettingSetter(bool value);
-    }
-
     /// <summary>
     /// Answers are cached per body name and compared case-insensitively, so bodies whose names
     /// differ only in case share one entry. A negative answer is cached too, so it sticks until

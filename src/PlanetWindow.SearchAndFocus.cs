@@ -9,6 +9,18 @@ namespace PlanetFocus
 {
     public partial class PlanetWindow : MonoBehaviour
     {
+        /// <summary>
+        /// One ranked search hit, with the labels shown beside the body in the result list.
+        /// </summary>
+        private sealed class SmartSearchResult
+        {
+            public CelestialBody Body;
+            public int Score;
+            public string TypeLabel;
+            public string SystemName;
+            public string ParentName;
+        }
+
         private CelestialBody FindSystemStar(CelestialBody body)
         {
             if (body == null)

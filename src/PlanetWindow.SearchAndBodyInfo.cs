@@ -188,6 +188,8 @@ namespace PlanetFocus
             }
         }
 
+        private delegate void SettingSetter(bool value);
+
         private void DrawSettingToggle(string label, bool currentValue, SettingSetter setter)
         {
             bool value = GUILayout.Toggle(currentValue, label, GUILayout.Height(28));
