@@ -690,9 +690,9 @@ private bool IsMouseOverAnyPlanetFocusSurface(Vector2 mouseGui)
             float y = popup.y + TitleTop;
             GUI.Label(new Rect(x, y, popup.width - 24f, 22f), "PLANETFOCUS", PlanetFocusTheme.Title);
             y += 23f;
-            GUI.Label(new Rect(x, y, popup.width - 24f, 18f), "Version 1.0.0  •  Release Hardening", PlanetFocusTheme.Footer);
+            GUI.Label(new Rect(x, y, popup.width - 24f, 18f), "Version " + ModVersion + "  •  " + ReleaseLabel, PlanetFocusTheme.Footer);
             y += 17f;
-            GUI.Label(new Rect(x, y, popup.width - 24f, 18f), "Build 20260819.197", PlanetFocusTheme.Footer);
+            GUI.Label(new Rect(x, y, popup.width - 24f, 18f), "Build " + BuildNumber, PlanetFocusTheme.Footer);
             y += 23f;
             DrawPopupSeparator(popup.x + TitleTop, y, popup.width - 20f);
 

@@ -125,8 +125,8 @@ namespace PlanetFocus
             StringBuilder builder = new StringBuilder();
 
             builder.AppendLine("PlanetFocus Diagnostic");
-            builder.AppendLine("Version : 1.0.0");
-            builder.AppendLine("Build : 20260819.197");
+            builder.AppendLine("Version : " + ModVersion);
+            builder.AppendLine("Build : " + BuildNumber);
             builder.AppendLine("Configuration : Release");
             builder.AppendLine("Date : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             builder.AppendLine("Scene : " + HighLogic.LoadedScene.ToString());

@@ -11,7 +11,7 @@ namespace PlanetFocus
         private const int WindowId = 987654;
         private const int ExplorerWindowId = 987655;
         private const string ModVersion = "1.0.0";
-        private const string FixLabel = "Release Hardening";
+        private const string ReleaseLabel = "Release Hardening";
         private const string BuildNumber = "20260819.197";
         private const string SearchControlName = "PlanetFocusSearch";
         private const string MapInputLockId = "PlanetFocus_MapInputGuard";
@@ -235,7 +235,7 @@ namespace PlanetFocus
             {
                 if (!File.Exists(LogFile))
                 {
-                    return "PlanetFocus Logs" + Environment.NewLine + "Version : 1.0.0" + Environment.NewLine + "Build : 20260819.197" + Environment.NewLine + "Aucun fichier PlanetFocus.log n'existe encore.";
+                    return "PlanetFocus Logs" + Environment.NewLine + "Version : " + ModVersion + Environment.NewLine + "Build : " + BuildNumber + Environment.NewLine + "Aucun fichier PlanetFocus.log n'existe encore.";
                 }
 
                 string[] lines = File.ReadAllLines(LogFile);
@@ -245,8 +245,8 @@ namespace PlanetFocus
                 StringBuilder text = new StringBuilder();
 
                 text.AppendLine("PlanetFocus Logs");
-                text.AppendLine("Version : 1.0.0");
-                text.AppendLine("Build : 20260819.197");
+                text.AppendLine("Version : " + ModVersion);
+                text.AppendLine("Build : " + BuildNumber);
                 text.AppendLine("Source : " + LogFile);
                 // The header count equals the number of lines actually appended, never more than
                 // 250.
@@ -527,9 +527,9 @@ namespace PlanetFocus
             // 30-second steps.
             nextStateSnapshotTime = Time.unscaledTime + 30f;
 
-            UnityEngine.Debug.Log("[PlanetFocus] V1.9 Fix 8J Window Camera Restore démarré");
+            UnityEngine.Debug.Log("[PlanetFocus] démarré");
             WritePlanetFocusLog("==================================================");
-            WritePlanetFocusLog("SESSION_START | PlanetFocus V1.9 Fix 8J | Session=" + sessionId + " | Version=1.0.0 | Build=20260819.197");
+            WritePlanetFocusLog("SESSION_START | PlanetFocus | Session=" + sessionId + " | Version=" + ModVersion + " | Build=" + BuildNumber);
             WritePlanetFocusLog("ENV | Unity=" + Application.unityVersion + " | OS=" + SystemInfo.operatingSystem + " | RAM_MB=" + SystemInfo.systemMemorySize + " | GPU=" + SystemInfo.graphicsDeviceName + " | VRAM_MB=" + SystemInfo.graphicsMemorySize + " | Resolution=" + Screen.width + "x" + Screen.height);
             WritePlanetFocusLog("SETTINGS | " + BuildSettingsSnapshot() + " | FavoritesList=" + BuildFavoriteList() + " | WindowRect=" + Config.WindowRect.x + "," + Config.WindowRect.y + "," + Config.WindowRect.width + "," + Config.WindowRect.height);
             WritePlanetFocusLog("CONFIG | LastOperation=" + Config.LastOperation + " | LastError=" + (string.IsNullOrEmpty(Config.LastError) ? "None" : Config.LastError));
