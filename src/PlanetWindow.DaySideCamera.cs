@@ -10,7 +10,7 @@ namespace PlanetFocus
     {
         /// <summary>
         /// Real DAY_SIDE MapView camera behavior.
-        /// V41_113 uses a deterministic PlanetariumCamera internal-state write, followed by a delayed
+        /// This uses a deterministic PlanetariumCamera internal-state write, followed by a delayed
         /// verification. A +26 degree oblique context can require multiple native updates to settle, so the
         /// final relation is checked after a short window instead of judging it only immediately.
         /// </summary>

@@ -94,29 +94,29 @@ namespace PlanetFocus
 
             // The columns start right at xMax - rightPanelWidth. The 8 px gap used in deltaVX
             // above applies only to the name width.
-            float deltaVX_phase1 = selectionRect.xMax - rightPanelWidth;
+            float deltaVColumnsX = selectionRect.xMax - rightPanelWidth;
             float halfWidth = rightPanelWidth * 0.5f;
 
             GUI.Label(
-                new Rect(deltaVX_phase1, selectionRect.y + 4f, halfWidth - 3f, 14f),
+                new Rect(deltaVColumnsX, selectionRect.y + 4f, halfWidth - 3f, 14f),
                 "▲ ORBITE",
                 PlanetFocusTheme.ExplorerMutedText
             );
 
             GUI.Label(
-                new Rect(deltaVX_phase1, selectionRect.y + 19f, halfWidth - 3f, 18f),
+                new Rect(deltaVColumnsX, selectionRect.y + 19f, halfWidth - 3f, 18f),
                 surfaceToLow,
                 PlanetFocusTheme.ExplorerText
             );
 
             GUI.Label(
-                new Rect(deltaVX_phase1 + halfWidth, selectionRect.y + 4f, halfWidth - 3f, 14f),
+                new Rect(deltaVColumnsX + halfWidth, selectionRect.y + 4f, halfWidth - 3f, 14f),
                 "◆ ÉCHAP.",
                 PlanetFocusTheme.ExplorerMutedText
             );
 
             GUI.Label(
-                new Rect(deltaVX_phase1 + halfWidth, selectionRect.y + 19f, halfWidth - 3f, 18f),
+                new Rect(deltaVColumnsX + halfWidth, selectionRect.y + 19f, halfWidth - 3f, 18f),
                 lowToEscape,
                 PlanetFocusTheme.ExplorerText
             );

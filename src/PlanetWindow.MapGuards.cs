@@ -260,7 +260,7 @@ private void UpdateMapNativeHoverGuard()
                 // The flag is set only after every candidate has been handled; a throw before this
                 // point leaves it false and the catch releases what was disabled.
                 mapNativeHoverGuardActive = true;
-                WritePlanetFocusLog("MAP_NATIVE_HOVER_GUARD_V2 | Enabled | Candidates="
+                WritePlanetFocusLog("MAP_NATIVE_HOVER_GUARD | Enabled | Candidates="
                     + candidates.ToString()
                     + " | MapObjects=" + candidateObjects.ToString()
                     + " | MapNodes=" + candidateNodes.ToString()
@@ -268,7 +268,7 @@ private void UpdateMapNativeHoverGuard()
             }
             catch (Exception ex)
             {
-                WritePlanetFocusLog("ERROR | MAP_NATIVE_HOVER_GUARD_V2_ENABLE | " + ex.GetType().Name + " | " + ex.Message);
+                WritePlanetFocusLog("ERROR | MAP_NATIVE_HOVER_GUARD_ENABLE | " + ex.GetType().Name + " | " + ex.Message);
                 // Do not leave a half-enabled guard; release restores anything
                 // already disabled.
                 ReleaseMapNativeHoverGuard();
@@ -361,7 +361,7 @@ private void UpdateMapNativeHoverGuard()
             // enabled again later.
             mapNativeHoverDisabled.Clear();
             mapNativeHoverGuardActive = false;
-            WritePlanetFocusLog("MAP_NATIVE_HOVER_GUARD_V2 | Disabled | Restored=" + restored.ToString());
+            WritePlanetFocusLog("MAP_NATIVE_HOVER_GUARD | Disabled | Restored=" + restored.ToString());
         }
 
 
