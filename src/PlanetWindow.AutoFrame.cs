@@ -498,7 +498,7 @@ namespace PlanetFocus
                 float desired;
                 if (useRadiusAdaptive)
                 {
-                    desired = Mathf.Max((float)(body.Radius / AutoFrameRadiusDivisor), 5.0f);
+                    desired = Mathf.Max((float)(body.Radius / AutoFrameRadiusDivisor), AutoFrameSmallBodyMinDistance);
                 }
                 else
                 {
@@ -529,7 +529,7 @@ namespace PlanetFocus
                 WritePlanetFocusLog("AUTO_FRAME | " + (frameVessel ? "Vessel" : body != null ? body.bodyName : "Body") +
                     " | Mode=" + (useRadiusAdaptive ? "RadiusAdaptive" : "SpecialOrVessel") +
                     " | Factor=" + factor +
-                    (useRadiusAdaptive ? " | RadiusDivisor=" + AutoFrameRadiusDivisor + " | SmallBodyFloor=" + 5.0f : string.Empty) +
+                    (useRadiusAdaptive ? " | RadiusDivisor=" + AutoFrameRadiusDivisor + " | SmallBodyFloor=" + AutoFrameSmallBodyMinDistance : string.Empty) +
                     " | Min=" + minDistance +
                     " | Max=" + maxDistance +
                     " | Before=" + before +
@@ -749,7 +749,7 @@ namespace PlanetFocus
         {
             if (body == null)
             {
-                return 24.0f;
+                return AutoFrameBodyFactor;
             }
 
             if (SpecialBodyDetector.IsBlackHole(body))
@@ -767,7 +767,7 @@ namespace PlanetFocus
                 return AutoFrameStarFactor;
             }
 
-            return 24.0f;
+            return AutoFrameBodyFactor;
         }
 
         private bool IsMouseOverPlanetFocusUi()

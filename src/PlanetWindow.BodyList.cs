@@ -335,13 +335,13 @@ namespace PlanetFocus
                 "↑",
                 PlanetFocusTheme.BodyButton,
                 GUILayout.Width(22f),
-                GUILayout.Height(24f));
+                GUILayout.Height(BodyRowHeight));
 
             bool moveDown = GUILayout.Button(
                 "↓",
                 PlanetFocusTheme.BodyButton,
                 GUILayout.Width(22f),
-                GUILayout.Height(24f));
+                GUILayout.Height(BodyRowHeight));
 
             DrawFavoriteButton(body);
 
@@ -889,7 +889,7 @@ namespace PlanetFocus
                 GUILayout.Button(
                     prefix + body.bodyName,
                     PlanetFocusTheme.TechnicalBodyButton,
-                    GUILayout.Height(24f),
+                    GUILayout.Height(BodyRowHeight),
                     GUILayout.ExpandWidth(true));
 
                 GUI.enabled = oldEnabled;
@@ -923,7 +923,7 @@ namespace PlanetFocus
                 GUILayout.Button(
                     label,
                     focusStyle,
-                    GUILayout.Height(24f),
+                    GUILayout.Height(BodyRowHeight),
                     GUILayout.ExpandWidth(true));
 
             GUI.backgroundColor = previousBackground;
@@ -934,12 +934,11 @@ namespace PlanetFocus
             // vertically: y + (24 - 18)/2 = y + 3.
             if (activeVessel && Config.ShowActiveBodyIndicator && PlanetFocusTheme.VesselTexture != null)
             {
-                float indicatorSize = 18f;
                 Rect indicatorRect = new Rect(
-                    focusRect.xMax - indicatorSize - 5f,
-                    focusRect.y + (focusRect.height - indicatorSize) * 0.5f,
-                    indicatorSize,
-                    indicatorSize);
+                    focusRect.xMax - VesselIconSize - 5f,
+                    focusRect.y + (focusRect.height - VesselIconSize) * 0.5f,
+                    VesselIconSize,
+                    VesselIconSize);
 
                 GUI.DrawTexture(
                     indicatorRect,
@@ -1138,7 +1137,7 @@ namespace PlanetFocus
             GUI.Label(
                 new Rect(
                     canvasRect.x + 16f,
-                    canvasRect.center.y - TitleTop,
+                    canvasRect.center.y - 10f,
                     canvasRect.width - 32f,
                     20f),
                 "Déplacement fluide • vue figée jusqu’au relâchement",

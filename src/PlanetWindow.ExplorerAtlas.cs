@@ -42,10 +42,10 @@ namespace PlanetFocus
                 PlanetFocusTheme.ExplorerTitle);
 
             Rect closeRect = new Rect(
-                titleBar.xMax - 24f - 4f,
+                titleBar.xMax - CloseButtonWidth - CloseButtonRight,
                 titleBar.y + 5f,
-                24f,
-                22f);
+                CloseButtonWidth,
+                CloseButtonHeight);
 
             if (closeRect.Contains(Event.current.mousePosition))
                 DrawTitleBarHoverBackground(
@@ -277,7 +277,7 @@ namespace PlanetFocus
                 systemFamily + "  •  " + orderedChildren.Count.ToString() + (orderedChildren.Count == 1 ? " monde" : " mondes") + "  •  " + satelliteCount.ToString() + (satelliteCount == 1 ? " satellite" : " satellites") + (IsActiveVesselSystem(system) ? "  •  VAISSEAU LOCAL" : ""),
                 PlanetFocusTheme.ExplorerMutedText);
             GUI.Label(
-                new Rect(regionHeader.x, regionHeader.y + 40f, regionHeader.width - 12f, SearchIconSize),
+                new Rect(regionHeader.x, regionHeader.y + 40f, regionHeader.width - 12f, 17f),
                 "CHEMIN  " + GetExplorerAtlasBreadcrumb(atlasPrimaryPathBody, system),
                 PlanetFocusTheme.ExplorerMutedText);
 
@@ -296,9 +296,9 @@ namespace PlanetFocus
                 return;
             }
 
-            Rect atlasPrev = new Rect(regionHeader.xMax - 108f, regionHeader.y + 4f, SelectedBodyNavigationHeight, 24f);
+            Rect atlasPrev = new Rect(regionHeader.xMax - 108f, regionHeader.y + 4f, 30f, 24f);
             Rect atlasCount = new Rect(atlasPrev.xMax + 3f, regionHeader.y + 4f, 42f, 24f);
-            Rect atlasNext = new Rect(atlasCount.xMax + 3f, regionHeader.y + 4f, SelectedBodyNavigationHeight, 24f);
+            Rect atlasNext = new Rect(atlasCount.xMax + 3f, regionHeader.y + 4f, 30f, 24f);
 
             if (GUI.Button(atlasPrev, "<", PlanetFocusTheme.ExplorerButton))
             {
@@ -362,7 +362,7 @@ namespace PlanetFocus
 
             if (dense)
             {
-                Rect denseInfo = new Rect(regionHeader.xMax - 204f, regionHeader.y + 35f, 86f, SearchIconSize);
+                Rect denseInfo = new Rect(regionHeader.xMax - 204f, regionHeader.y + 35f, 86f, 17f);
                 DrawExplorerInfoChip(denseInfo, "PACK DENSE");
             }
 
@@ -394,9 +394,9 @@ namespace PlanetFocus
 
             Rect viewportRect = new Rect(6f, footerHeight, rect.width - 12f, scrollHeight);
 
-            // The scroll content is never narrower than NormalWindowHeight. A narrower viewport
+            // The scroll content is never narrower than 410. A narrower viewport
             // therefore scrolls horizontally instead of squeezing the columns.
-            float marginX = Mathf.Max(NormalWindowHeight, viewportRect.width - 18f);
+            float marginX = Mathf.Max(410f, viewportRect.width - 18f);
 
             float parentColumnX = 10f;
             // The column widths and gaps scale with the width but stay clamped. For marginX 500,
@@ -449,7 +449,7 @@ namespace PlanetFocus
                         if (autoScrollTarget == localGrandChildren[grand])
                         {
                             // Cible secondaire : on vise son rang réel sous ce parent.
-                            targetY = localY + grand * childHeight + TitleTop;
+                            targetY = localY + grand * childHeight + 10f;
                             found = true;
                             break;
                         }
@@ -631,7 +631,7 @@ namespace PlanetFocus
                 GUI.color = oldDvColor;
             }
 
-            GUI.Label(new Rect(header.x + TitleTop, header.y, header.width - 128f, 24f),
+            GUI.Label(new Rect(header.x + 10f, header.y, header.width - 128f, 24f),
                 "Δv MAP • " + system.bodyName.ToUpperInvariant(),
                 PlanetFocusTheme.ExplorerTitle);
 
@@ -655,9 +655,9 @@ namespace PlanetFocus
                 WritePlanetFocusLog("EXPLORER_MODE | Atlas | From=DeltaVMap");
                 return;
             }
-            Rect bodyNav = new Rect(header.xMax - NormalBodyListHeight, header.y + 4f, SelectedBodyNavigationHeight, 22f);
+            Rect bodyNav = new Rect(header.xMax - 226f, header.y + 4f, 30f, 22f);
             Rect bodyCount = new Rect(bodyNav.xMax + 3f, header.y + 4f, 42f, 22f);
-            Rect nextBodyNav = new Rect(bodyCount.xMax + 3f, header.y + 4f, SelectedBodyNavigationHeight, 22f);
+            Rect nextBodyNav = new Rect(bodyCount.xMax + 3f, header.y + 4f, 30f, 22f);
 
             if (GUI.Button(bodyNav, "<", PlanetFocusTheme.ExplorerButton))
             {
@@ -685,7 +685,7 @@ namespace PlanetFocus
                 return;
             }
 
-            Rect mapRect = new Rect(14f, TitleBarHeight, rect.width - 28f, rect.height - 64f);
+            Rect mapRect = new Rect(14f, 52f, rect.width - 28f, rect.height - 64f);
             GUI.Box(mapRect, GUIContent.none, PlanetFocusTheme.ListPanel);
 
             // ============================================================

@@ -254,13 +254,13 @@ namespace PlanetFocus
                 return explorerStarfieldTexture;
             }
 
-            explorerStarfieldTexture = new Texture2D(512, ExplorerPreviewTextureSize, TextureFormat.RGBA32, false);
+            explorerStarfieldTexture = new Texture2D(512, 256, TextureFormat.RGBA32, false);
             explorerStarfieldTexture.name = "PlanetFocusExplorerStarfield";
             explorerStarfieldTexture.hideFlags = HideFlags.HideAndDontSave;
 
             // Starts fully transparent, so only the scattered stars show over whatever is drawn
             // behind.
-            Color[] pixels = new Color[512 * ExplorerPreviewTextureSize];
+            Color[] pixels = new Color[512 * 256];
             for (int i = 0; i < pixels.Length; i++)
             {
                 pixels[i] = new Color(0f, 0f, 0f, 0f);
@@ -571,7 +571,7 @@ namespace PlanetFocus
 
             if (hasChildren)
             {
-                if (GUILayout.Button(collapsed ? "▶" : "▼", PlanetFocusTheme.BodyButton, GUILayout.Width(ContextFocusPitchDegrees), GUILayout.Height(22f)))
+                if (GUILayout.Button(collapsed ? "▶" : "▼", PlanetFocusTheme.BodyButton, GUILayout.Width(26f), GUILayout.Height(22f)))
                 {
                     if (collapsed)
                     {
@@ -643,7 +643,7 @@ namespace PlanetFocus
             // no parent.
             bool hasParent = parentBody != null && parentBody != body;
             GUILayout.BeginHorizontal();
-            GUILayout.Label("Parent", PlanetFocusTheme.Footer, GUILayout.Width(RaccoonSize));
+            GUILayout.Label("Parent", PlanetFocusTheme.Footer, GUILayout.Width(48f));
             bool previousEnabled = GUI.enabled;
             // The parent button is greyed out rather than hidden, so the row layout stays fixed.
             // GUI.enabled is restored right after.

@@ -286,19 +286,19 @@ namespace PlanetFocus
             CelestialBody body = explorerSelectedBody != null ? explorerSelectedBody : explorerContextBody;
             if (body == null)
             {
-                GUI.Label(new Rect(rect.x + TitleTop, rect.y + 8f, rect.width - 20f, 18f), "Sélectionnez un nœud pour lire sa fiche.", PlanetFocusTheme.ExplorerMutedText);
-                GUI.Label(new Rect(rect.x + TitleTop, rect.y + 30f, rect.width - 20f, 18f), "EXPLORATEUR LOCAL • le focus KSP reste dans PlanetFocus", PlanetFocusTheme.ExplorerMutedText);
+                GUI.Label(new Rect(rect.x + 10f, rect.y + 8f, rect.width - 20f, 18f), "Sélectionnez un nœud pour lire sa fiche.", PlanetFocusTheme.ExplorerMutedText);
+                GUI.Label(new Rect(rect.x + 10f, rect.y + 30f, rect.width - 20f, 18f), "EXPLORATEUR LOCAL • le focus KSP reste dans PlanetFocus", PlanetFocusTheme.ExplorerMutedText);
                 return;
             }
             string typeName = GetExplorerTypeDisplayName(GetEffectiveBodyType(body));
             CelestialBody star = FindSystemStar(body);
-            GUI.Label(new Rect(rect.x + TitleTop, rect.y + 2f, rect.width - 20f, 17f), GetExplorerAtlasBreadcrumb(body, star) + "  •  " + typeName, PlanetFocusTheme.ExplorerText);
+            GUI.Label(new Rect(rect.x + 10f, rect.y + 2f, rect.width - 20f, 17f), GetExplorerAtlasBreadcrumb(body, star) + "  •  " + typeName, PlanetFocusTheme.ExplorerText);
             float chipY = rect.y + 22f;
             float chipSpacing = 4f;
             // The four chips split the width minus three gaps, and each is never narrower than 72
             // px, so they may overflow a narrow footer.
             float chipWidth = Mathf.Max(72f, (rect.width - 20f - chipSpacing * 3f) / 4f);
-            float x = rect.x + TitleTop;
+            float x = rect.x + 10f;
             DrawExplorerInfoChip(new Rect(x, chipY, chipWidth, 17f), "R " + (body.Radius / 1000.0).ToString("0.#") + " km");
             x += chipWidth + chipSpacing;
             DrawExplorerInfoChip(new Rect(x, chipY, chipWidth, 17f), "G " + body.GeeASL.ToString("0.###") + " g");

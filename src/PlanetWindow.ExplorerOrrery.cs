@@ -84,7 +84,7 @@ namespace PlanetFocus
                     Vector3 depthPoint = ProjectExplorerOrbitPoint(center, radius, angle);
                     Vector2 moonCenter = new Vector2(depthPoint.x, depthPoint.y);
                     // L’avant-plan devient plus grand ; l’arrière-plan recule sans changer l’orbite.
-                    float moonDepthFactor = Mathf.Lerp(ExplorerNavigationPulseDuration, 1.18f, Mathf.Clamp01((depthPoint.z + 1f) * 0.5f));
+                    float moonDepthFactor = Mathf.Lerp(0.82f, 1.18f, Mathf.Clamp01((depthPoint.z + 1f) * 0.5f));
                     // The moon size factor is 0.94 + zoom*0.025, clamped to 0.9..1.1. It reaches
                     // 1.1 at zoom 6.4, so it is effectively capped only at the maximum zoom.
                     float moonSize = GetExplorerBodyDisplaySize(moon, false) * moonDepthFactor * Mathf.Clamp(0.94f + explorerViewZoom * 0.025f, 0.9f, 1.1f);
@@ -333,11 +333,11 @@ namespace PlanetFocus
             if (root) return 44f;
             if (body == null) return 14f;
 
-            if (SpecialBodyDetector.IsBlackHole(body)) return SelectedBodyNavigationHeight;
+            if (SpecialBodyDetector.IsBlackHole(body)) return 30f;
 
             string type = GetEffectiveBodyType(body);
             if (type == "Star") return 29f;
-            if (type == "GasGiant") return ContextFocusPitchDegrees;
+            if (type == "GasGiant") return 26f;
             if (type == "OceanPlanet" || type == "RockyPlanet") return 20f;
             if (type == "OceanMoon") return 15f;
             return 14f;
@@ -346,7 +346,7 @@ namespace PlanetFocus
 	        {
 	            if (body == null) return 184f;
 	            string type = GetEffectiveBodyType(body);
-	            float viewport = Mathf.Clamp(explorerHeroViewportMinDimension, 180f, DeltaVWorkspaceHeight);
+	            float viewport = Mathf.Clamp(explorerHeroViewportMinDimension, 180f, 620f);
 
 	            // Les valeurs de catégorie donnent l'identité visuelle,
 	            // l'espace réel du focus ajuste finement la place disponible.

@@ -266,13 +266,13 @@ namespace PlanetFocus
                 height += 156f;
                 if (Config.ShowContextNavigation)
                 {
-                    height += 30f;
+                    height += SelectedBodyNavigationHeight;
                 }
                 // The orbital block only adds height when a body is selected, so expanding with no
                 // selection does not grow the window.
                 if (selectedBody != null && orbitalDataExpanded)
                 {
-                    height += 122f;
+                    height += SelectedBodyInfoOrbitalExtraHeight;
                 }
             }
             return height;
@@ -284,16 +284,16 @@ namespace PlanetFocus
         /// </summary>
         private float GetSelectedBodyInfoHeight()
         {
-            float height = 150f;
+            float height = SelectedBodyInfoCompactHeight;
             if (Config.ShowBodyInfo)
             {
                 if (Config.ShowContextNavigation)
                 {
-                    height += 30f;
+                    height += SelectedBodyNavigationHeight;
                 }
                 if (selectedBody != null && orbitalDataExpanded)
                 {
-                    height += 122f;
+                    height += SelectedBodyInfoOrbitalExtraHeight;
                 }
             }
             return height;
@@ -302,7 +302,7 @@ namespace PlanetFocus
         private float GetAdaptiveBodyListHeight()
         {
             // When the search bar is hidden its space goes to the list, giving 255 instead of 226.
-            float height = 226f;
+            float height = NormalBodyListHeight;
             if (!Config.ShowSearch)
             {
                 height += 29f;
@@ -347,18 +347,18 @@ namespace PlanetFocus
                     // before and after so the layout always matches the computed value for the
                     // visible sections.
                     windowRect.height = height;
-                    windowRect = GUI.Window(987654, windowRect, DrawWindow, GUIContent.none, PlanetFocusTheme.Window);
+                    windowRect = GUI.Window(WindowId, windowRect, DrawWindow, GUIContent.none, PlanetFocusTheme.Window);
                     windowRect.height = height;
                 }
                 else
                 {
                     // The settings panel uses a fixed 300x548 size regardless of the saved width;
                     // the saved width is restored when settings close.
-                    windowRect.width = 300f;
-                    windowRect.height = 548f;
-                    windowRect = GUI.Window(987654, windowRect, DrawWindow, GUIContent.none, PlanetFocusTheme.Window);
-                    windowRect.width = 300f;
-                    windowRect.height = 548f;
+                    windowRect.width = SettingsWindowWidth;
+                    windowRect.height = SettingsWindowHeight;
+                    windowRect = GUI.Window(WindowId, windowRect, DrawWindow, GUIContent.none, PlanetFocusTheme.Window);
+                    windowRect.width = SettingsWindowWidth;
+                    windowRect.height = SettingsWindowHeight;
                 }
                 if (legendOpen)
                 {
@@ -434,7 +434,7 @@ namespace PlanetFocus
             // The stored height is always 410 whatever the current height, since the live height
             // is recomputed from the visible sections. While settings force their 300 width, the
             // saved width is kept so it can be restored when they close.
-            Rect savedRect = new Rect(windowRect.x, windowRect.y, settingsOpen ? Config.WindowRect.width : windowRect.width, 410f);
+            Rect savedRect = new Rect(windowRect.x, windowRect.y, settingsOpen ? Config.WindowRect.width : windowRect.width, NormalWindowHeight);
             windowRectSavePending = false;
             if (!(savedRect == Config.WindowRect))
             {
@@ -477,7 +477,7 @@ namespace PlanetFocus
         {
             DrawUnifiedPlanetFocusFrame();
             DrawTitleBar();
-            GUILayout.Space(54f);
+            GUILayout.Space(ContentTopSpacing);
             if (settingsOpen)
             {
                 DrawSettingsPanel();
@@ -487,12 +487,12 @@ namespace PlanetFocus
                 if (Config.ShowSearch)
                 {
                     DrawSearchBar();
-                    GUILayout.Space(5f);
+                    GUILayout.Space(SearchVerticalGap);
                 }
                 DrawBodyList();
                 if (Config.ShowBodyInfo)
                 {
-                    GUILayout.Space(6f);
+                    GUILayout.Space(BodyInfoVerticalGap);
                     DrawSelectedBodyInfoPanelAnchored();
                 }
                 GUILayout.Space(8f);
@@ -507,7 +507,7 @@ namespace PlanetFocus
         {
             // The drag strip leaves 88 logical units on the right so clicks on the EXP, settings
             // and close buttons are not taken as drags.
-            return new Rect(0f, 0f, windowRect.width - 88f, 52f);
+            return new Rect(0f, 0f, windowRect.width - 88f, TitleBarHeight);
         }
 
         private Vector2 GetMouseGuiScreenPosition()
@@ -595,7 +595,7 @@ namespace PlanetFocus
 
         private void DrawTitleBar()
         {
-            GUI.Box(new Rect(2f, 2f, windowRect.width - 4f, 52f), GUIContent.none, PlanetFocusTheme.TitleBar);
+            GUI.Box(new Rect(TitleBarSideMargin, TitleBarTop, windowRect.width - 4f, TitleBarHeight), GUIContent.none, PlanetFocusTheme.TitleBar);
             DrawRaccoonIcon();
             DrawTitle();
             DrawExplorerTitleButton();
@@ -607,7 +607,7 @@ namespace PlanetFocus
         {
             if (!(PlanetFocusTheme.RaccoonTexture == null))
             {
-                Rect rect = new Rect(4f, 4f, 48f, 48f);
+                Rect rect = new Rect(RaccoonLeft, RaccoonTop, RaccoonSize, RaccoonSize);
                 bool hovered = rect.Contains(Event.current.mousePosition);
                 bool clicked = GUI.Button(rect, GUIContent.none, GUIStyle.none);
                 Texture2D image = ((hovered && PlanetFocusTheme.RaccoonHoverTexture != null) ? PlanetFocusTheme.RaccoonHoverTexture : PlanetFocusTheme.RaccoonTexture);
@@ -631,14 +631,14 @@ namespace PlanetFocus
 
         private void DrawTitle()
         {
-            GUI.Label(new Rect(58f, 10f, windowRect.width - 116f, 36f), "PlanetFocus", PlanetFocusTheme.Title);
+            GUI.Label(new Rect(TitleHorizontalReserve, TitleTop, windowRect.width - 116f, TitleHeight), "PlanetFocus", PlanetFocusTheme.Title);
         }
 
         private void DrawExplorerTitleButton()
         {
             // Placed left of the settings button: close width 24, margin 4, settings width 24,
             // then 1-unit gaps around this 34-wide button.
-            Rect rect = new Rect(windowRect.width - 24f - 4f - 24f - 1f - 34f - 1f, 4f, 34f, 22f);
+            Rect rect = new Rect(windowRect.width - CloseButtonWidth - CloseButtonRight - SettingsButtonWidth - SettingsButtonGap - 34f - 1f, 4f, 34f, 22f);
             if (rect.Contains(Event.current.mousePosition))
             {
                 DrawTitleBarHoverBackground(rect, new Color(0.28f, 0.31f, 0.34f, 0.72f));
@@ -678,15 +678,15 @@ namespace PlanetFocus
 
         private void DrawSettingsButton()
         {
-            Rect rect = new Rect(windowRect.width - 24f - 4f - 24f - 1f, 4f, 24f, 22f);
+            Rect rect = new Rect(windowRect.width - CloseButtonWidth - CloseButtonRight - SettingsButtonWidth - SettingsButtonGap, 4f, SettingsButtonWidth, SettingsButtonHeight);
             if (rect.Contains(Event.current.mousePosition))
             {
                 DrawTitleBarHoverBackground(rect, new Color(0.28f, 0.31f, 0.34f, 0.72f));
             }
             bool clicked = GUI.Button(rect, GUIContent.none, GUIStyle.none);
             Rect position = rect;
-            position.x += 1f;
-            DrawCenteredTexture(position, PlanetFocusTheme.SettingsTexture, 11f);
+            position.x += SettingsIconOffsetX;
+            DrawCenteredTexture(position, PlanetFocusTheme.SettingsTexture, TitleBarIconSize);
             if (!clicked)
             {
                 return;
@@ -709,8 +709,8 @@ namespace PlanetFocus
             else
             {
                 settingsScroll = Vector2.zero;
-                windowRect.width = 300f;
-                windowRect.height = 548f;
+                windowRect.width = SettingsWindowWidth;
+                windowRect.height = SettingsWindowHeight;
             }
             searchHasFocus = false;
             // Clears keyboard focus so a search field does not keep typing focus across the panel

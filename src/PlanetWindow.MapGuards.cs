@@ -694,7 +694,7 @@ private bool IsMouseOverAnyPlanetFocusSurface(Vector2 mouseGui)
             y += 17f;
             GUI.Label(new Rect(x, y, popup.width - 24f, 18f), "Build " + BuildNumber, PlanetFocusTheme.Footer);
             y += 23f;
-            DrawPopupSeparator(popup.x + TitleTop, y, popup.width - 20f);
+            DrawPopupSeparator(popup.x + 10f, y, popup.width - 20f);
 
             y += 8f;
             GUI.Label(new Rect(x, y, popup.width - 24f, 20f), "LÉGENDE", PlanetFocusTheme.Title);
@@ -712,14 +712,14 @@ private bool IsMouseOverAnyPlanetFocusSurface(Vector2 mouseGui)
             DrawPopupLegendRow(popup, ref y, PlanetFocusTheme.BlackHoleIcon, "Trou noir");
             DrawPopupLegendRow(popup, ref y, PlanetFocusTheme.TechnicalBodyIcon, "Nœud système");
 
-            DrawPopupSeparator(popup.x + TitleTop, y + 2f, popup.width - 20f);
+            DrawPopupSeparator(popup.x + 10f, y + 2f, popup.width - 20f);
             y += 8f;
             DrawPopupLegendRow(popup, ref y, PlanetFocusTheme.FocusInactiveTexture, "Cible disponible");
             DrawPopupLegendRow(popup, ref y, PlanetFocusTheme.FocusTexture, "Corps actuellement ciblé");
             DrawPopupLegendRow(popup, ref y, PlanetFocusTheme.VesselTexture, "Corps du vaisseau actif");
 
             y += 3f;
-            DrawPopupSeparator(popup.x + TitleTop, y, popup.width - 20f);
+            DrawPopupSeparator(popup.x + 10f, y, popup.width - 20f);
             y += 7f;
             GUI.Label(new Rect(x, y, popup.width - 24f, 16f), "[ " + Config.ToggleKey.ToString() + " ] Afficher / Masquer", PlanetFocusTheme.Footer);
             y += 18f;
@@ -733,9 +733,9 @@ private bool IsMouseOverAnyPlanetFocusSurface(Vector2 mouseGui)
         /// </summary>
         private Rect GetLegendPopupRect()
         {
-            float x = windowRect.x + windowRect.width + 8f;
+            float x = windowRect.x + windowRect.width + LegendPopupGap;
             if (x + LegendPopupWidth > GetLogicalScreenWidth() - 4f)
-                x = windowRect.x - LegendPopupWidth - 8f;
+                x = windowRect.x - LegendPopupWidth - LegendPopupGap;
 
             x = Mathf.Clamp(x, 4f, Mathf.Max(4f, GetLogicalScreenWidth() - LegendPopupWidth - 4f));
             float y = Mathf.Clamp(windowRect.y, 4f, Mathf.Max(4f, GetLogicalScreenHeight() - LegendPopupHeight - 4f));

@@ -208,7 +208,7 @@ namespace PlanetFocus
         private void DrawCloseButton()
         {
             // A 24x22 button in the top-right corner, 4 pixels in from the edge.
-            Rect closeRect = new Rect(windowRect.width - 24f - 4f, 4f, 24f, 22f);
+            Rect closeRect = new Rect(windowRect.width - CloseButtonWidth - CloseButtonRight, CloseButtonTop, CloseButtonWidth, CloseButtonHeight);
             bool hovered = closeRect.Contains(Event.current.mousePosition);
             if (hovered)
             {
@@ -232,9 +232,9 @@ namespace PlanetFocus
 
         private void DrawSearchBar()
         {
-            Rect rowRect = GUILayoutUtility.GetRect(1f, 24f, GUILayout.ExpandWidth(true), GUILayout.Height(24f), GUILayout.MinHeight(24f), GUILayout.MaxHeight(24f));
-            Rect fieldRect = new Rect(rowRect.x, rowRect.y, Mathf.Max(20f, rowRect.width - 24f - 4f), 24f);
-            Rect trailingRect = new Rect(rowRect.xMax - 24f, rowRect.y, 24f, 24f);
+            Rect rowRect = GUILayoutUtility.GetRect(1f, SearchHeight, GUILayout.ExpandWidth(true), GUILayout.Height(SearchHeight), GUILayout.MinHeight(SearchHeight), GUILayout.MaxHeight(SearchHeight));
+            Rect fieldRect = new Rect(rowRect.x, rowRect.y, Mathf.Max(20f, rowRect.width - 24f - 4f), SearchHeight);
+            Rect trailingRect = new Rect(rowRect.xMax - 24f, rowRect.y, 24f, SearchHeight);
             GUI.SetNextControlName(SearchControlName);
 
             // Input is limited to 64 characters.
@@ -668,7 +668,7 @@ namespace PlanetFocus
                 : ExplorerPopupWidth;
             // Room to the right of the main window, less the 4-pixel gap and a 12-pixel margin.
             // For example, a 1920 logical width and a 400 window leave 1504.
-            float availableWidthOnRightSide = logicalWidth - windowRect.width - 4f - 12f;
+            float availableWidthOnRightSide = logicalWidth - windowRect.width - ExplorerPopupGap - 12f;
 
             // The popup stays on the right when that room fits the desired width, or 420 if that
             // is smaller. Otherwise it falls back to nearly the full screen width and
@@ -706,13 +706,13 @@ namespace PlanetFocus
         {
             float popupHeight = GetExplorerPopupHeight();
             float popupWidth = GetExplorerPopupWidth();
-            float left = windowRect.x + windowRect.width + 4f;
+            float left = windowRect.x + windowRect.width + ExplorerPopupGap;
 
             // When the popup would pass the right screen edge, it moves to the left side of the
             // main window.
             if (left + popupWidth > GetLogicalScreenWidth() - 4f)
             {
-                left = windowRect.x - popupWidth - 4f;
+                left = windowRect.x - popupWidth - ExplorerPopupGap;
             }
 
             // Max(4, ...) keeps the clamp range valid when the popup is wider than the screen; in

@@ -393,8 +393,8 @@ namespace PlanetFocus
             bool clicked = GUILayout.Button(
                 GUIContent.none,
                 PlanetFocusTheme.BodyButton,
-                GUILayout.Width(29),
-                GUILayout.Height(24)
+                GUILayout.Width(FavoriteButtonWidth),
+                GUILayout.Height(BodyRowHeight)
             );
 
             Rect buttonRect = GUILayoutUtility.GetLastRect();
@@ -411,8 +411,8 @@ namespace PlanetFocus
         {
             GUILayout.Label(
                 GUIContent.none,
-                GUILayout.Width(24),
-                GUILayout.Height(24)
+                GUILayout.Width(BodyIconColumnWidth),
+                GUILayout.Height(BodyRowHeight)
             );
 
             Rect iconRect = GUILayoutUtility.GetLastRect();
@@ -437,10 +437,10 @@ namespace PlanetFocus
             // The 18 px icon is centered in the 24 px cell, a 3 px margin on each side.
             GUI.DrawTexture(
                 new Rect(
-                    iconRect.x + ((iconRect.width - 18f) * 0.5f),
-                    iconRect.y + ((iconRect.height - 18f) * 0.5f),
-                    18,
-                    18
+                    iconRect.x + ((iconRect.width - BodyIconSize) * 0.5f),
+                    iconRect.y + ((iconRect.height - BodyIconSize) * 0.5f),
+                    BodyIconSize,
+                    BodyIconSize
                 ),
                 icon,
                 ScaleMode.ScaleToFit,
@@ -548,7 +548,7 @@ namespace PlanetFocus
                 // in the same pass stay enabled.
                 bool oldEnabled = GUI.enabled;
                 GUI.enabled = false;
-                GUILayout.Button(body.bodyName, PlanetFocusTheme.TechnicalBodyButton, GUILayout.Height(24), GUILayout.ExpandWidth(true));
+                GUILayout.Button(body.bodyName, PlanetFocusTheme.TechnicalBodyButton, GUILayout.Height(BodyRowHeight), GUILayout.ExpandWidth(true));
                 GUI.enabled = oldEnabled;
                 return;
             }
@@ -563,7 +563,7 @@ namespace PlanetFocus
                 ? PlanetFocusTheme.SelectedBodyButton
                 : PlanetFocusTheme.BodyButton;
 
-            bool clicked = GUILayout.Button(label, style, GUILayout.Height(24), GUILayout.ExpandWidth(true));
+            bool clicked = GUILayout.Button(label, style, GUILayout.Height(BodyRowHeight), GUILayout.ExpandWidth(true));
             Rect buttonRect = GUILayoutUtility.GetLastRect();
 
             if (isActiveVesselBody && Config.ShowActiveBodyIndicator && PlanetFocusTheme.VesselTexture != null)
@@ -572,10 +572,10 @@ namespace PlanetFocus
                 // centered.
                 GUI.DrawTexture(
                     new Rect(
-                        buttonRect.xMax - 18f - 5f,
-                        buttonRect.y + ((buttonRect.height - 18f) * 0.5f),
-                        18f,
-                        18f
+                        buttonRect.xMax - VesselIconSize - 5f,
+                        buttonRect.y + ((buttonRect.height - VesselIconSize) * 0.5f),
+                        VesselIconSize,
+                        VesselIconSize
                     ),
                     PlanetFocusTheme.VesselTexture,
                     ScaleMode.ScaleToFit,
@@ -603,8 +603,8 @@ namespace PlanetFocus
                 GUILayout.Button(
                     GUIContent.none,
                     PlanetFocusTheme.BodyButton,
-                    GUILayout.Width(29),
-                    GUILayout.Height(24)
+                    GUILayout.Width(TargetButtonWidth),
+                    GUILayout.Height(BodyRowHeight)
                 );
                 GUI.enabled = oldEnabled;
                 return;
@@ -619,8 +619,8 @@ namespace PlanetFocus
             bool clicked = GUILayout.Button(
                 GUIContent.none,
                 style,
-                GUILayout.Width(29),
-                GUILayout.Height(24)
+                GUILayout.Width(TargetButtonWidth),
+                GUILayout.Height(BodyRowHeight)
             );
 
             Rect buttonRect = GUILayoutUtility.GetLastRect();
@@ -714,10 +714,10 @@ namespace PlanetFocus
             // The button is pinned 7 px above the window bottom and inset 6 px on each side,
             // independent of the layout flow.
             Rect anchoredButtonRect = new Rect(
-                6f,
-                windowRect.height - 7f - 29f,
+                VesselButtonSideMargin,
+                windowRect.height - VesselButtonBottomMargin - VesselButtonHeight,
                 windowRect.width - 12f,
-                29f
+                VesselButtonHeight
             );
 
             bool clicked = GUI.Button(anchoredButtonRect, "FOCUS VAISSEAU ACTIF", PlanetFocusTheme.VesselButton);
@@ -726,10 +726,10 @@ namespace PlanetFocus
             {
                 GUI.DrawTexture(
                     new Rect(
-                        anchoredButtonRect.x + SelectedBodyNavigationHeight,
-                        anchoredButtonRect.y + ((anchoredButtonRect.height - 18f) * 0.5f),
-                        18f,
-                        18f
+                        anchoredButtonRect.x + 30f,
+                        anchoredButtonRect.y + ((anchoredButtonRect.height - VesselIconSize) * 0.5f),
+                        VesselIconSize,
+                        VesselIconSize
                     ),
                     PlanetFocusTheme.VesselTexture,
                     ScaleMode.ScaleToFit,
