@@ -66,12 +66,12 @@ namespace PlanetFocus
                 return false;
             }
 
-            bool flag;
+            bool isStar;
 
             // A bool isStar member, when present, overrides the parentless fallback below.
-            if (TryReadBooleanMember(body, "isStar", out flag))
+            if (TryReadBooleanMember(body, "isStar", out isStar))
             {
-                return flag;
+                return isStar;
             }
 
             return body.referenceBody == null;
@@ -84,11 +84,11 @@ namespace PlanetFocus
                 return false;
             }
 
-            bool flag;
+            bool isGasGiant;
 
-            if (TryReadBooleanMember(body, "isGasGiant", out flag))
+            if (TryReadBooleanMember(body, "isGasGiant", out isGasGiant))
             {
-                return flag;
+                return isGasGiant;
             }
 
             bool hasAtmosphere =

@@ -82,20 +82,20 @@ namespace PlanetFocus
                     return;
                 }
 
-                var incoming = (Vector3d)sunLight.transform.forward;
-                var incomingNormalized = -incoming;
-                if (incomingNormalized.sqrMagnitude > 0.000001)
+                var sunLightForward = (Vector3d)sunLight.transform.forward;
+                var incomingDirection = -sunLightForward;
+                if (incomingDirection.sqrMagnitude > 0.000001)
                 {
-                    incomingNormalized.Normalize();
+                    incomingDirection.Normalize();
                 }
 
                 WritePlanetFocusLog("RUNTIME_LIGHT_VECTOR | Body=" + body.bodyName +
-                    " | SunLightForward=" + incoming.ToString("R") +
-                    " | IncomingLight=" + incomingNormalized.ToString("R") +
+                    " | SunLightForward=" + sunLightForward.ToString("R") +
+                    " | IncomingLight=" + incomingDirection.ToString("R") +
                     " | Intensity=" + sunLight.intensity +
                     " | Enabled=" + sunLight.enabled);
 
-                var bestBody = "None";
+                var bestStarName = "None";
                 var bestDot = double.NegativeInfinity;
                 foreach (var star in bodies)
                 {
@@ -111,7 +111,7 @@ namespace PlanetFocus
                         bodyToStar.Normalize();
                     }
 
-                    var dot = Vector3d.Dot(incomingNormalized, bodyToStar);
+                    var dot = Vector3d.Dot(incomingDirection, bodyToStar);
 
                     WritePlanetFocusLog("RUNTIME_LIGHT_STAR_COMPARE | Body=" + body.bodyName +
                         " | Star=" + star.bodyName +
@@ -122,12 +122,12 @@ namespace PlanetFocus
                     if (dot > bestDot)
                     {
                         bestDot = dot;
-                        bestBody = star.bodyName;
+                        bestStarName = star.bodyName;
                     }
                 }
 
                 WritePlanetFocusLog("RUNTIME_LIGHT_CORRELATION | Body=" + body.bodyName +
-                    " | BestStar=" + bestBody +
+                    " | BestStar=" + bestStarName +
                     " | BestDot=" + bestDot +
                     " | Interpretation=" + (bestDot >= 0.95 ? "StrongMatch" : bestDot >= 0.8 ? "ProbableMatch" : bestDot >= 0.5 ? "WeakMatch" : "NoReliableMatch"));
             }

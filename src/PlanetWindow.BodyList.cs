@@ -1047,16 +1047,16 @@ namespace PlanetFocus
                     StringComparison.OrdinalIgnoreCase);
             });
 
-            foreach (KeyValuePair<CelestialBody, List<CelestialBody>> children in explorerHierarchyChildrenCache)
+            foreach (KeyValuePair<CelestialBody, List<CelestialBody>> entry in explorerHierarchyChildrenCache)
             {
-                if (children.Value == null)
+                if (entry.Value == null)
                 {
                     continue;
                 }
 
                 // Child lists are sorted once here by orbit size, so callers get them already
                 // ordered.
-                children.Value.Sort(CompareBodiesForHierarchy);
+                entry.Value.Sort(CompareBodiesForHierarchy);
             }
         }
 
@@ -1241,11 +1241,11 @@ namespace PlanetFocus
             double firstSma = first.orbit != null ? first.orbit.semiMajorAxis : double.MaxValue;
             double secondSma = second.orbit != null ? second.orbit.semiMajorAxis : double.MaxValue;
 
-            int resultat = firstSma.CompareTo(secondSma);
+            int result = firstSma.CompareTo(secondSma);
 
-            if (resultat != 0)
+            if (result != 0)
             {
-                return resultat;
+                return result;
             }
 
             return string.Compare(first.bodyName, second.bodyName, StringComparison.OrdinalIgnoreCase);

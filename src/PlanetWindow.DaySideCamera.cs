@@ -109,12 +109,12 @@ namespace PlanetFocus
 
                 // Rotate the current camera direction onto the incoming sunlight direction, then keep only its
                 // heading and apply the +26 degree context pitch.
-                Quaternion zeroUpFacingRotation = Quaternion.FromToRotation(orbitToCamera, incomingDirection) * beforePivotRotation;
+                Quaternion sunFacingPivotRotation = Quaternion.FromToRotation(orbitToCamera, incomingDirection) * beforePivotRotation;
                 // Only the heading (yaw) of the rotation onto the sunlight is kept. Roll is forced
                 // to zero and pitch is fixed at ContextFocusPitchDegrees, so the camera sits at a
                 // constant oblique angle above the sunlit side rather than looking straight down
                 // the light ray.
-                Quaternion desiredRotation = Quaternion.Euler(ContextFocusPitchDegrees, zeroUpFacingRotation.eulerAngles.y, 0f);
+                Quaternion desiredRotation = Quaternion.Euler(ContextFocusPitchDegrees, sunFacingPivotRotation.eulerAngles.y, 0f);
                 // Vector3.back is the direction from pivot to camera for a pivot rotation, so this
                 // is where the camera should end up. The settle check later compares against this
                 // vector, not against incomingDirection.
@@ -253,7 +253,7 @@ namespace PlanetFocus
 
                 // endRot and testRot receive the heading only, with no pitch. Pitch is carried
                 // separately through camPitch.
-                Quaternion zeroHeadingEndRot = Quaternion.Euler(0f, yaw, 0f);
+                Quaternion headingOnlyRotation = Quaternion.Euler(0f, yaw, 0f);
 
                 if (camHdgField != null && camHdgField.FieldType == typeof(float))
                 {
@@ -273,7 +273,7 @@ namespace PlanetFocus
                 if (endRotField != null && endRotField.FieldType == typeof(Quaternion))
                 {
                     Quaternion before = (Quaternion)endRotField.GetValue(camera);
-                    endRotField.SetValue(camera, zeroHeadingEndRot);
+                    endRotField.SetValue(camera, headingOnlyRotation);
                     Quaternion after = (Quaternion)endRotField.GetValue(camera);
                     sb.Append(",endRot=" + before.eulerAngles.ToString("R") + "->" + after.eulerAngles.ToString("R"));
                     wroteQuaternionState = true;
@@ -286,7 +286,7 @@ namespace PlanetFocus
                 if (testRotField != null && testRotField.FieldType == typeof(Quaternion))
                 {
                     Quaternion before = (Quaternion)testRotField.GetValue(camera);
-                    testRotField.SetValue(camera, zeroHeadingEndRot);
+                    testRotField.SetValue(camera, headingOnlyRotation);
                     Quaternion after = (Quaternion)testRotField.GetValue(camera);
                     sb.Append(",testRot=" + before.eulerAngles.ToString("R") + "->" + after.eulerAngles.ToString("R"));
                 }
@@ -376,8 +376,8 @@ namespace PlanetFocus
                 // The write counts as applied only if pitch was written and at least one heading
                 // source was written, either camHdg (on the camera or on MapView) or endRot. A
                 // heading without pitch, or a pitch without a heading, is reported as a failure.
-                bool applied2 = wrotePitch && (wroteCameraHeading || wroteQuaternionState);
-                WritePlanetFocusLog("DAY_SIDE_CAMERA_INTERNAL_WRITE | Applied=" + applied2.ToString() +
+                bool applied = wrotePitch && (wroteCameraHeading || wroteQuaternionState);
+                WritePlanetFocusLog("DAY_SIDE_CAMERA_INTERNAL_WRITE | Applied=" + applied.ToString() +
                     " | Mode=NativeHeadingOffsetCompensation" +
                     " | DesiredRotation=" + desiredRotation.eulerAngles.ToString("R") +
                     " | DesiredYawDeg=" + yaw.ToString() +
@@ -389,7 +389,7 @@ namespace PlanetFocus
                     " | PitchDeg=" + pitch.ToString() +
                     " | PitchRad=" + pitchRad.ToString() +
                     " | Writes=" + summary);
-                return applied2;
+                return applied;
             }
             catch (Exception ex)
             {
@@ -479,10 +479,10 @@ namespace PlanetFocus
                 FieldInfo pivotField = type.GetField("pivot", flags);
                 if (pivotField != null)
                 {
-                    Transform field = pivotField.GetValue(camera) as Transform;
-                    if (field != null)
+                    Transform pivot = pivotField.GetValue(camera) as Transform;
+                    if (pivot != null)
                     {
-                        return field;
+                        return pivot;
                     }
                 }
 
@@ -517,7 +517,7 @@ namespace PlanetFocus
             try
             {
                 UnityEngine.Object[] lights = UnityEngine.Object.FindObjectsOfType(typeof(UnityEngine.Light));
-                int matchingName = 0;
+                int candidateCount = 0;
                 string bestOwnerName = "None";
                 float bestIntensity = -1f;
                 double bestDirectionalMatch = double.NegativeInfinity;
@@ -533,7 +533,7 @@ namespace PlanetFocus
                             continue;
                         }
 
-                        matchingName++;
+                        candidateCount++;
                         string ownerName = GetScaledStarLightOwnerName(light);
                         CelestialBody owner = FindBodyByName(ownerName);
                         Vector3d bodyToOwner = Vector3d.zero;
@@ -604,7 +604,7 @@ namespace PlanetFocus
 
                 WritePlanetFocusLog("KOPERNICUS_STAR_LIGHT_SUMMARY" +
                     " | FocusBody=" + focusedBody.bodyName +
-                    " | Candidates=" + matchingName.ToString() +
+                    " | Candidates=" + candidateCount.ToString() +
                     " | BestOwner=" + bestOwnerName +
                     " | BestIntensity=" + bestIntensity.ToString() +
                     " | BestDirectionalMatch=" + bestDirectionalMatch.ToString() +

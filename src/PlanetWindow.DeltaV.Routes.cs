@@ -129,10 +129,10 @@ namespace PlanetFocus
             float trailingX=zoomInRect.xMax+6f;
             // This toggle appears only in the Sun's system, and only when bodies from both name
             // groups are loaded together.
-            bool showJoolDisplay=system!=null&&string.Equals(system.bodyName,"Sun",StringComparison.OrdinalIgnoreCase)&&
+            bool showReferenceMapModeToggle=system!=null&&string.Equals(system.bodyName,"Sun",StringComparison.OrdinalIgnoreCase)&&
                 (HasLoadedBodyNamed("Sarnus")||HasLoadedBodyNamed("Urlum")||HasLoadedBodyNamed("Neidon")||HasLoadedBodyNamed("Plock"))&&
                 (HasLoadedBodyNamed("Blas")||HasLoadedBodyNamed("Geet")||HasLoadedBodyNamed("Jot")||HasLoadedBodyNamed("Subon")||HasLoadedBodyNamed("Cind"));
-            if (showJoolDisplay && trailingX+88f<toolbarRect.xMax)
+            if (showReferenceMapModeToggle && trailingX+88f<toolbarRect.xMax)
             {
                 Rect authorityRect=new Rect(trailingX,toolbarRect.y,82f,22f);
                 if (GUI.Button(authorityRect,deltaVReferenceMapManualMode,deltaVReferenceMapManualMode=="AUTO"?PlanetFocusTheme.ExplorerToggleOn:PlanetFocusTheme.ExplorerButton))

@@ -29,7 +29,7 @@ namespace PlanetFocus
             // for every event type, which is how IMGUI expects content calls to be made.
             if (Event.current.type == EventType.Repaint)
             {
-                Color previousBackground = GUI.color;
+                Color previousColor = GUI.color;
                 Color accentBackground = PlanetFocusTheme.ExplorerAccentColor;
                 // The root row gets a 0.20 alpha fill and nested rows 0.075, so the root reads as
                 // a section header.
@@ -42,7 +42,7 @@ namespace PlanetFocus
                 GUI.DrawTexture(new Rect(selectionRect.x, selectionRect.y, 3f, selectionRect.height), GetExplorerPixelTexture());
                 // GUI.color is global IMGUI state and is restored here. Without it the tint would
                 // carry over onto every later label and texture in the window.
-                GUI.color = previousBackground;
+                GUI.color = previousColor;
             }
 
             Texture2D icon = GetExplorerAtlasIcon(body);
@@ -612,13 +612,13 @@ namespace PlanetFocus
                 PlanetFocusTheme.ExplorerText);
 
             int descendants = CountExplorerHierarchyDescendants(system);
-            int directMoons = GetExplorerCachedDirectChildren(system, false).Count;
+            int primaryWorlds = GetExplorerCachedDirectChildren(system, false).Count;
             string typeName = GetExplorerTypeDisplayName(GetEffectiveBodyType(system));
             GUI.Label(
                 new Rect(textX, nodeRect.y + 21f, nodeRect.width - iconSize - 18f, 16f),
                 (nodeRect.width < 110f
-                    ? directMoons.ToString() + "M • " + descendants.ToString() + "C"
-                    : typeName + " • " + directMoons.ToString() + "M • " + descendants.ToString() + "C") +
+                    ? primaryWorlds.ToString() + "M • " + descendants.ToString() + "C"
+                    : typeName + " • " + primaryWorlds.ToString() + "M • " + descendants.ToString() + "C") +
                 (activeSystem ? " • LOCAL" : ""),
                 PlanetFocusTheme.ExplorerMutedText);
 
@@ -872,17 +872,17 @@ namespace PlanetFocus
 
             // The "+N" child badge appears only on non-root nodes at least 92 px wide, and only
             // when the measured name plus the 29 px badge still fits.
-            bool showCompactToggle = false;
+            bool showChildBadge = false;
             if (!systemRoot && childCount > 0 && rect.width >= 92f)
             {
                 float nameWidthEstimate =
                     PlanetFocusTheme.ExplorerText.CalcSize(new GUIContent(body.bodyName)).x + 4f;
-                showCompactToggle =
+                showChildBadge =
                     availableContentWidth >= nameWidthEstimate + 29f;
             }
 
-            float compactToggleReserve = showCompactToggle ? 29f : 0f;
-            float labelReserve = rightReserve + compactToggleReserve;
+            float childBadgeReserve = showChildBadge ? 29f : 0f;
+            float labelReserve = rightReserve + childBadgeReserve;
 
             GUI.Label(
                 new Rect(nodeTextX, rect.y + 3f, Mathf.Max(18f, rect.xMax - labelReserve - nodeTextX), 16f),
@@ -904,28 +904,28 @@ namespace PlanetFocus
                 DrawExplorerVesselMarker(new Rect(rect.xMax - 22f, rect.y + 4f, 16f, 16f));
             }
 
-            if (showCompactToggle)
+            if (showChildBadge)
             {
-                string compactToggleLabel = "+" + childCount.ToString();
+                string childBadgeLabel = "+" + childCount.ToString();
                 // The badge moves left by 24 px when the vessel marker takes the right corner.
-                Rect compactRect = new Rect(
+                Rect childBadgeRect = new Rect(
                     rect.xMax - (activeVessel ? 51f : 27f),
                     rect.y + 5f,
                     21f,
                     15f);
                 if (Event.current.type == EventType.Repaint)
                 {
-                    Color previousBackground = GUI.color;
+                    Color previousColor = GUI.color;
                     Color toggleBackground = PlanetFocusTheme.ExplorerAccentColor;
                     toggleBackground.a = 0.18f;
                     GUI.color = toggleBackground;
-                    GUI.DrawTexture(compactRect, GetExplorerPixelTexture());
-                    GUI.color = previousBackground;
+                    GUI.DrawTexture(childBadgeRect, GetExplorerPixelTexture());
+                    GUI.color = previousColor;
                 }
 
                 GUI.Label(
-                    compactRect,
-                    compactToggleLabel,
+                    childBadgeRect,
+                    childBadgeLabel,
                     PlanetFocusTheme.ExplorerMutedText);
             }
 

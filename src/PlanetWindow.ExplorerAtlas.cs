@@ -366,8 +366,8 @@ namespace PlanetFocus
                 DrawExplorerInfoChip(denseInfo, "PACK DENSE");
             }
 
-            float footerHeight = 86f;
-            float scrollHeight = Mathf.Max(120f, rect.height - footerHeight - 8f);
+            float headerHeight = 86f;
+            float scrollHeight = Mathf.Max(120f, rect.height - headerHeight - 8f);
 
             // Passe de mesure pour connaître la hauteur totale.
             float metricsContentHeight = 18f;
@@ -392,22 +392,22 @@ namespace PlanetFocus
             if (orderedChildren.Count <= 2 && metricsLeftBlockHeight < contentHeight - 24f)
                 rowVerticalOffset = Mathf.Max(10f, (contentHeight - metricsLeftBlockHeight) * 0.5f);
 
-            Rect viewportRect = new Rect(6f, footerHeight, rect.width - 12f, scrollHeight);
+            Rect viewportRect = new Rect(6f, headerHeight, rect.width - 12f, scrollHeight);
 
             // The scroll content is never narrower than 410. A narrower viewport
             // therefore scrolls horizontally instead of squeezing the columns.
-            float marginX = Mathf.Max(410f, viewportRect.width - 18f);
+            float contentWidth = Mathf.Max(410f, viewportRect.width - 18f);
 
-            float parentColumnX = 10f;
-            // The column widths and gaps scale with the width but stay clamped. For marginX 500,
+            float rootColumnX = 10f;
+            // The column widths and gaps scale with the width but stay clamped. For contentWidth 500,
             // the root column is 100, the gap is 27.5 and the worlds column is 135.
-            float parentColumnWidth = Mathf.Clamp(marginX * 0.20f, 82f, 112f);
-            float satelliteColumnX = parentColumnX + parentColumnWidth + Mathf.Clamp(marginX * 0.055f, 22f, 34f);
-            float satelliteColumnWidth = Mathf.Clamp(marginX * 0.27f, 112f, 142f);
-            float parentCenterX = satelliteColumnX + satelliteColumnWidth + Mathf.Clamp(marginX * 0.055f, 22f, 34f);
-            float parentNodeWidth = Mathf.Max(108f, marginX - parentCenterX - 8f);
+            float rootColumnWidth = Mathf.Clamp(contentWidth * 0.20f, 82f, 112f);
+            float worldColumnX = rootColumnX + rootColumnWidth + Mathf.Clamp(contentWidth * 0.055f, 22f, 34f);
+            float worldColumnWidth = Mathf.Clamp(contentWidth * 0.27f, 112f, 142f);
+            float satelliteColumnX = worldColumnX + worldColumnWidth + Mathf.Clamp(contentWidth * 0.055f, 22f, 34f);
+            float satelliteColumnWidth = Mathf.Max(108f, contentWidth - satelliteColumnX - 8f);
 
-            Rect contentRect = new Rect(0f, 0f, marginX, contentHeight);
+            Rect contentRect = new Rect(0f, 0f, contentWidth, contentHeight);
 
             // Mise au point douce sur le corps sélectionné.
             CelestialBody autoScrollTarget = atlasPrimaryPathBody != null ? atlasPrimaryPathBody : system;
@@ -502,7 +502,7 @@ namespace PlanetFocus
             float visibleTop = explorerAtlasScroll.y - 3f;
             float visibleBottom = explorerAtlasScroll.y + scrollHeight + 3f;
 
-            Rect primaryNode = new Rect(parentColumnX, Mathf.Max(16f, (contentHeight - nodeHeight) * 0.5f), parentColumnWidth, nodeHeight);
+            Rect primaryNode = new Rect(rootColumnX, Mathf.Max(16f, (contentHeight - nodeHeight) * 0.5f), rootColumnWidth, nodeHeight);
 
             if (Event.current.type == EventType.Repaint)
             {
@@ -511,20 +511,20 @@ namespace PlanetFocus
                 spineColor.a = 0.11f;
                 GUI.color = spineColor;
                 GUI.DrawTexture(
-                    new Rect(satelliteColumnX - Mathf.Clamp(marginX * 0.055f, 22f, 34f) * 0.5f, 6f, 1f, Mathf.Max(1f, contentHeight - 12f)),
+                    new Rect(worldColumnX - Mathf.Clamp(contentWidth * 0.055f, 22f, 34f) * 0.5f, 6f, 1f, Mathf.Max(1f, contentHeight - 12f)),
                     GetExplorerPixelTexture());
                 GUI.color = oldBackboneColor;
             }
             if (Event.current.type == EventType.Repaint)
             {
                 DrawExplorerAtlasLaneBackground(
-                    new Rect(parentColumnX - 4f, 4f, parentColumnWidth + 8f, Mathf.Max(1f, contentHeight - 8f)),
+                    new Rect(rootColumnX - 4f, 4f, rootColumnWidth + 8f, Mathf.Max(1f, contentHeight - 8f)),
                     0.045f);
                 DrawExplorerAtlasLaneBackground(
-                    new Rect(satelliteColumnX - 5f, 4f, satelliteColumnWidth + 10f, Mathf.Max(1f, contentHeight - 8f)),
+                    new Rect(worldColumnX - 5f, 4f, worldColumnWidth + 10f, Mathf.Max(1f, contentHeight - 8f)),
                     0.065f);
                 DrawExplorerAtlasLaneBackground(
-                    new Rect(parentCenterX - 5f, 4f, parentNodeWidth + 10f, Mathf.Max(1f, contentHeight - 8f)),
+                    new Rect(satelliteColumnX - 5f, 4f, satelliteColumnWidth + 10f, Mathf.Max(1f, contentHeight - 8f)),
                     0.045f);
             }
             DrawExplorerAtlasNode(primaryNode, system, true, 0);
@@ -541,7 +541,7 @@ namespace PlanetFocus
                 int rowCount = Mathf.Max(1, grandChildren.Count);
                 float blockHeight = Mathf.Max(nodeHeight, rowCount * childHeight);
                 float centerY = localYDraw + Mathf.Max(0f, (blockHeight - nodeHeight) * 0.5f);
-                Rect planetNode = new Rect(satelliteColumnX, centerY, satelliteColumnWidth, nodeHeight);
+                Rect planetNode = new Rect(worldColumnX, centerY, worldColumnWidth, nodeHeight);
 
                 // Every other world block gets a faint band so adjacent blocks can be told apart.
                 if (Event.current.type == EventType.Repaint && (planetIndex % 2) == 1)
@@ -549,7 +549,7 @@ namespace PlanetFocus
                     Color oldBlockColor = GUI.color;
                     GUI.color = new Color(0.040f, 0.140f, 0.200f, 0.18f);
                     GUI.DrawTexture(
-                        new Rect(satelliteColumnX - 8f, localYDraw - 3f, contentRect.width - satelliteColumnX + 2f, blockHeight + 6f),
+                        new Rect(worldColumnX - 8f, localYDraw - 3f, contentRect.width - worldColumnX + 2f, blockHeight + 6f),
                         GetExplorerPixelTexture());
                     GUI.color = oldBlockColor;
                 }
@@ -570,7 +570,7 @@ namespace PlanetFocus
                 if (grandChildren.Count == 0)
                 {
                     GUI.Label(
-                        new Rect(parentCenterX, planetNode.y + 8f, parentNodeWidth, 16f),
+                        new Rect(satelliteColumnX, planetNode.y + 8f, satelliteColumnWidth, 16f),
                         "— aucun satellite —",
                         PlanetFocusTheme.ExplorerMutedText);
                 }
@@ -582,9 +582,9 @@ namespace PlanetFocus
                         if (grand == null) continue;
 
                         Rect grandNode = new Rect(
-                            parentCenterX,
+                            satelliteColumnX,
                             localYDraw + grandIndex * childHeight,
-                            parentNodeWidth,
+                            satelliteColumnWidth,
                             20f);
 
                         // Moons are highlighted only when they are the path body themselves,
@@ -655,11 +655,11 @@ namespace PlanetFocus
                 WritePlanetFocusLog("EXPLORER_MODE | Atlas | From=DeltaVMap");
                 return;
             }
-            Rect bodyNav = new Rect(header.xMax - 226f, header.y + 4f, 30f, 22f);
-            Rect bodyCount = new Rect(bodyNav.xMax + 3f, header.y + 4f, 42f, 22f);
-            Rect nextBodyNav = new Rect(bodyCount.xMax + 3f, header.y + 4f, 30f, 22f);
+            Rect previousSystemRect = new Rect(header.xMax - 226f, header.y + 4f, 30f, 22f);
+            Rect systemIndexRect = new Rect(previousSystemRect.xMax + 3f, header.y + 4f, 42f, 22f);
+            Rect nextSystemRect = new Rect(systemIndexRect.xMax + 3f, header.y + 4f, 30f, 22f);
 
-            if (GUI.Button(bodyNav, "<", PlanetFocusTheme.ExplorerButton))
+            if (GUI.Button(previousSystemRect, "<", PlanetFocusTheme.ExplorerButton))
             {
                 explorerSystemIndex--;
                 if (explorerSystemIndex < 0) explorerSystemIndex = systems.Count - 1;
@@ -671,9 +671,9 @@ namespace PlanetFocus
                 return;
             }
 
-            GUI.Label(bodyCount, (explorerSystemIndex + 1).ToString() + "/" + systems.Count.ToString(), PlanetFocusTheme.ExplorerMutedText);
+            GUI.Label(systemIndexRect, (explorerSystemIndex + 1).ToString() + "/" + systems.Count.ToString(), PlanetFocusTheme.ExplorerMutedText);
 
-            if (GUI.Button(nextBodyNav, ">", PlanetFocusTheme.ExplorerButton))
+            if (GUI.Button(nextSystemRect, ">", PlanetFocusTheme.ExplorerButton))
             {
                 explorerSystemIndex++;
                 if (explorerSystemIndex >= systems.Count) explorerSystemIndex = 0;

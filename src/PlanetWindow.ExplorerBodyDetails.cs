@@ -182,21 +182,21 @@ namespace PlanetFocus
             // that case because it is already reported as invisible.
             float darkRatio = visiblePixels > 0 ? darkPixels / (float)visiblePixels : 1.0f;
             // Fewer than 64 visible pixels is treated as no usable image, regardless of colour.
-            bool invisibleQuality = visiblePixels < 64;
+            bool tooFewVisiblePixels = visiblePixels < 64;
             // Washed out means mostly near-white and almost colourless. Both conditions must hold,
             // so a bright but coloured body still passes.
             bool washedOut = whiteRatio >= 0.58f && averageSpread <= 0.025f;
-            bool crushedBlack = !invisibleQuality && darkRatio >= 0.92f && averageLuminance <= 0.018f;
+            bool crushedBlack = !tooFewVisiblePixels && darkRatio >= 0.92f && averageLuminance <= 0.018f;
             // The verdict string checks in the same order as the flags: invisible, then washed
             // out, then black. Only the first failing reason is logged.
-            string quality = invisibleQuality
+            string quality = tooFewVisiblePixels
                 ? "RejectedInvisible"
                 : washedOut
                     ? "RejectedWashedOut"
                     : crushedBlack
                         ? "RejectedCrushedBlack"
                         : "Accepted";
-            bool accepted = !invisibleQuality && !washedOut && !crushedBlack;
+            bool accepted = !tooFewVisiblePixels && !washedOut && !crushedBlack;
             string toneMode;
             float exposureScale;
             float contrast;
@@ -691,8 +691,8 @@ namespace PlanetFocus
             GUILayout.Space(5f);
             string _;
             // Bodies flagged as technical have focus disabled. The reason string is not used here.
-            bool skyAnchor = IsHighConfidenceTechnicalBody(body, out _);
-            GUI.enabled = !skyAnchor;
+            bool isTechnicalBody = IsHighConfidenceTechnicalBody(body, out _);
+            GUI.enabled = !isTechnicalBody;
             if (GUILayout.Button("FOCUS SUR " + body.bodyName.ToUpperInvariant(), PlanetFocusTheme.SelectedBodyButton, GUILayout.Height(28f)))
             {
                 this.FocusBodyFromHierarchy(body);
@@ -700,7 +700,7 @@ namespace PlanetFocus
             // Restores the enabled state captured before the parent row, not any value left by the
             // button above.
             GUI.enabled = previousEnabled;
-            if (skyAnchor)
+            if (isTechnicalBody)
             {
                 GUILayout.Label("Corps technique : focus désactivé", PlanetFocusTheme.Footer);
             }

@@ -147,9 +147,9 @@ namespace PlanetFocus
         {
             if (Event.current.type != EventType.Repaint || alpha <= 0f) return;
             Color origin = GUI.color;
-            Color orange = PlanetFocusTheme.ExplorerAccentColor;
-            orange.a = Mathf.Clamp01(alpha);
-            GUI.color = orange;
+            Color accent = PlanetFocusTheme.ExplorerAccentColor;
+            accent.a = Mathf.Clamp01(alpha);
+            GUI.color = accent;
             float left = rect.x + 2f, right = rect.xMax - 2f, top = rect.y + 2f, bottom = rect.yMax - 2f;
             DrawExplorerAxisSegment(new Vector2(left, top), new Vector2(left + 7f, top), 1f);
             DrawExplorerAxisSegment(new Vector2(left, top), new Vector2(left, top + 7f), 1f);
@@ -166,9 +166,9 @@ namespace PlanetFocus
         {
             if (Event.current.type != EventType.Repaint) return;
             Color origin = GUI.color;
-            Color orange = PlanetFocusTheme.ExplorerAccentColor;
-            orange.a = 0.82f;
-            GUI.color = orange;
+            Color accent = PlanetFocusTheme.ExplorerAccentColor;
+            accent.a = 0.82f;
+            GUI.color = accent;
             float left = rect.x + 2f, right = rect.xMax - 2f, top = rect.y + 2f, bottom = rect.yMax - 2f;
             DrawExplorerAxisSegment(new Vector2(left, top), new Vector2(left + 7f, top), 1f);
             DrawExplorerAxisSegment(new Vector2(left, top), new Vector2(left, top + 7f), 1f);
@@ -481,9 +481,9 @@ namespace PlanetFocus
         /// </summary>
         private float GetExplorerOrbitVisualZoom()
         {
-            float zoomDelta = Mathf.InverseLerp(0.55f, 6f, explorerViewZoom);
-            zoomDelta = Mathf.Pow(Mathf.Clamp01(zoomDelta), 0.58f);
-            return Mathf.Lerp(0.72f, 1.62f, zoomDelta);
+            float zoomProgress = Mathf.InverseLerp(0.55f, 6f, explorerViewZoom);
+            zoomProgress = Mathf.Pow(Mathf.Clamp01(zoomProgress), 0.58f);
+            return Mathf.Lerp(0.72f, 1.62f, zoomProgress);
         }
 
         /// <summary>

@@ -59,12 +59,12 @@ namespace PlanetFocus
                 // The root grows only slightly with zoom. At zoom 1 the factor is 0.96, at zoom 6
                 // it is 1.135, and it is clamped to 0.9..1.14.
                 float rootSize = GetExplorerBodyDisplaySize(root, true) * Mathf.Clamp(0.96f + (explorerViewZoom - 1f) * 0.035f, 0.9f, 1.14f);
-                float rootDepthScale = rootSize * GetExplorerFocusedBodyScale(root, true);
+                float rootRenderedSize = rootSize * GetExplorerFocusedBodyScale(root, true);
                 if (root == explorerSelectedBody || root == explorerContextBody)
                 {
                     // The marker is pushed out by the body's scaled size plus a pulsing gap, so it
                     // stays outside the sprite as the focus scale grows.
-                    float rootMarkerOffset = rootDepthScale + 10f + explorerVisualPulse * 8f;
+                    float rootMarkerOffset = rootRenderedSize + 10f + explorerVisualPulse * 8f;
                     DrawExplorerSelectionMarker(center, rootMarkerOffset);
                 }
                 DrawExplorerBodySprite(root, center, rootSize, true);
@@ -88,16 +88,16 @@ namespace PlanetFocus
                     // The moon size factor is 0.94 + zoom*0.025, clamped to 0.9..1.1. It reaches
                     // 1.1 at zoom 6.4, so it is effectively capped only at the maximum zoom.
                     float moonSize = GetExplorerBodyDisplaySize(moon, false) * moonDepthFactor * Mathf.Clamp(0.94f + explorerViewZoom * 0.025f, 0.9f, 1.1f);
-                    float moonDepthScale = moonSize * GetExplorerFocusedBodyScale(moon, false);
+                    float moonRenderedSize = moonSize * GetExplorerFocusedBodyScale(moon, false);
 
                     if (moon == explorerSelectedBody || moon == explorerContextBody)
                     {
-                        float moonMarkerOffset = moonDepthScale + 10f + explorerVisualPulse * 6f;
+                        float moonMarkerOffset = moonRenderedSize + 10f + explorerVisualPulse * 6f;
                         DrawExplorerSelectionMarker(moonCenter, moonMarkerOffset);
                     }
 
                     DrawExplorerBodySprite(moon, moonCenter, moonSize, false);
-                    if (explorerShowLabels) DrawExplorerBodyLabel(moon, moonCenter, moonDepthScale);
+                    if (explorerShowLabels) DrawExplorerBodyLabel(moon, moonCenter, moonRenderedSize);
 
                     if (explorerShowMoons)
                     {
@@ -222,7 +222,7 @@ namespace PlanetFocus
             }
         }
 
-        private void DrawExplorerMoons3D(CelestialBody parent, Vector2 parentPosition, float animationTime, float parentDepthScale)
+        private void DrawExplorerMoons3D(CelestialBody parent, Vector2 parentPosition, float animationTime, float parentDepthFactor)
         {
             List<CelestialBody> children = GetDirectChildren(parent, false);
             if (children.Count == 0) return;
@@ -246,7 +246,7 @@ namespace PlanetFocus
                 // The moon sprite gets a gentler depth range (0.85..1.15) on top of its parent's
                 // depth factor.
                 float moonDepth = Mathf.Lerp(0.85f, 1.15f, Mathf.Clamp01((point.z + 1f) * 0.5f));
-                DrawExplorerBodySprite(moon, moonPosition, 8f * parentDepthScale * moonDepth, false);
+                DrawExplorerBodySprite(moon, moonPosition, 8f * parentDepthFactor * moonDepth, false);
             }
 
             if (children.Count > count && explorerShowLabels)
@@ -383,12 +383,12 @@ namespace PlanetFocus
 	                float baseSize = root ? 44f : GetExplorerBodyDisplaySize(body, false);
 	                // This is the multiplier that would bring the base size up to the target. For
 	                // example, 184/44 ≈ 4.18. It is never below 1, so the focus never shrinks.
-	                float fittedPixels = Mathf.Max(1f, targetPixels / Mathf.Max(baseSize, 1f));
+	                float fittedScale = Mathf.Max(1f, targetPixels / Mathf.Max(baseSize, 1f));
 	                // Growth starts only above zoom 0.75. The 1.12 exponent makes it ramp slowly
 	                // at first, and the result is capped at 16×.
 	                float zoomProgress = Mathf.InverseLerp(0.75f, 6f, explorerViewZoom);
 	                zoomProgress = Mathf.Pow(Mathf.Clamp01(zoomProgress), 1.12f);
-	                return Mathf.Min(Mathf.Lerp(1f, fittedPixels, zoomProgress), 16f);
+	                return Mathf.Min(Mathf.Lerp(1f, fittedScale, zoomProgress), 16f);
 	            }
 	            // A selected non-root body gets a mild 1.18 boost. The context body takes the
 	            // branch above first.
@@ -527,14 +527,14 @@ namespace PlanetFocus
                 previewObject.layer = ExplorerPreviewLayer;
                 MeshFilter filter = previewObject.AddComponent<MeshFilter>();
                 filter.sharedMesh = sourceMeshFilter.sharedMesh;
-                MeshRenderer renderer2 = previewObject.AddComponent<MeshRenderer>();
-                renderer2.sharedMaterials = sourceRenderer.sharedMaterials;
+                MeshRenderer previewRenderer = previewObject.AddComponent<MeshRenderer>();
+                previewRenderer.sharedMaterials = sourceRenderer.sharedMaterials;
                 MaterialPropertyBlock previewProperties = new MaterialPropertyBlock();
                 sourceRenderer.GetPropertyBlock(previewProperties);
                 // The source property block is copied so per-body shader values carry over to the
                 // copy, which shares its materials.
-                if (!previewProperties.isEmpty) renderer2.SetPropertyBlock(previewProperties);
-                renderer2.enabled = true;
+                if (!previewProperties.isEmpty) previewRenderer.SetPropertyBlock(previewProperties);
+                previewRenderer.enabled = true;
 
                 previewObject.transform.position = Vector3.zero;
                 previewObject.transform.rotation = Quaternion.Euler(12f, -28f, 0f);

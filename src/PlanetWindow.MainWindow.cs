@@ -34,9 +34,9 @@ namespace PlanetFocus
                 return false;
             }
             int childCount = 0;
-            foreach (CelestialBody bodySoiTarget in bodies)
+            foreach (CelestialBody candidate in bodies)
             {
-                if (bodySoiTarget != null && bodySoiTarget != body && bodySoiTarget.referenceBody == body)
+                if (candidate != null && candidate != body && candidate.referenceBody == body)
                 {
                     childCount++;
                 }
@@ -684,9 +684,9 @@ namespace PlanetFocus
                 DrawTitleBarHoverBackground(rect, new Color(0.28f, 0.31f, 0.34f, 0.72f));
             }
             bool clicked = GUI.Button(rect, GUIContent.none, GUIStyle.none);
-            Rect position = rect;
-            position.x += SettingsIconOffsetX;
-            DrawCenteredTexture(position, PlanetFocusTheme.SettingsTexture, TitleBarIconSize);
+            Rect iconRect = rect;
+            iconRect.x += SettingsIconOffsetX;
+            DrawCenteredTexture(iconRect, PlanetFocusTheme.SettingsTexture, TitleBarIconSize);
             if (!clicked)
             {
                 return;
