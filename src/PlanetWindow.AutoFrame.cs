@@ -255,8 +255,7 @@ namespace PlanetFocus
 
                 try
                 {
-                    var components = body.scaledBody.GetComponents<Component>();
-                    foreach (var component in components)
+                    foreach (var component in body.scaledBody.GetComponents<Component>())
                     {
                         if (component == null)
                         {
@@ -575,7 +574,7 @@ namespace PlanetFocus
                 daySideVerifyDesiredDirection = Vector3.zero;
                 ApplyDaySideCameraOrientation(body);
 
-                if ((!daySideVerifyPending || daySideVerifyBody != body))
+                if (!daySideVerifyPending || daySideVerifyBody != body)
                 {
                     daySideRetryBody = body;
                     daySideRetryPending = true;
@@ -788,8 +787,7 @@ namespace PlanetFocus
 
             if (explorerOpen && !settingsOpen)
             {
-                var popupRect = GetExplorerPopupRect();
-                if (popupRect.Contains(mouse))
+                if (GetExplorerPopupRect().Contains(mouse))
                 {
                     return true;
                 }

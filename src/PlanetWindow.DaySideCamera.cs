@@ -65,7 +65,7 @@ namespace PlanetFocus
                     return;
                 }
 
-                Vector3 incomingDirection = (Vector3)resolution.IncomingDirection;
+                Vector3 incomingDirection = resolution.IncomingDirection;
                 // This exits without a log line, unlike the other early returns. In practice it is
                 // only reachable when the double-to-float cast underflows a direction that passed
                 // the first check.
@@ -77,9 +77,7 @@ namespace PlanetFocus
                 incomingDirection.Normalize();
 
                 // The current camera direction relative to the pivot is the starting point for the desired rotation.
-                Vector3 cameraPosition = camera.transform.position;
-                Vector3 pivotPosition = cameraPivot.position;
-                Vector3 orbitToCamera = cameraPosition - pivotPosition;
+                Vector3 orbitToCamera = camera.transform.position - cameraPivot.position;
                 if (orbitToCamera.sqrMagnitude < 0.000001f)
                 {
                     // The camera sits on its pivot, so no orbit vector exists. The reverse of the
@@ -551,7 +549,7 @@ namespace PlanetFocus
                             if (bodyToOwner.sqrMagnitude > 0.000001 && light.transform != null)
                             {
                                 bodyToOwner.Normalize();
-                                Vector3d forward = (Vector3d)light.transform.forward;
+                                Vector3d forward = light.transform.forward;
                                 if (forward.sqrMagnitude > 0.000001)
                                 {
                                     forward.Normalize();

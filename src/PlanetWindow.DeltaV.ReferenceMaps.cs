@@ -1,4 +1,12 @@
-using System; using System.Collections; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Net; using System.Text; using System.Text.RegularExpressions; using UnityEngine; namespace PlanetFocus { public partial class PlanetWindow : MonoBehaviour {
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace PlanetFocus
+{
+    public partial class PlanetWindow : MonoBehaviour
+    {
     private void DrawExplorerGeneratedDeltaVMap(Rect mapRect, CelestialBody system)
     {
         List<DeltaVBodyEntry> entries = BuildDeltaVBodyEntries(system);
@@ -25,9 +33,9 @@ using System; using System.Collections; using System.Collections.Generic; using 
     private string GetDeltaVProfileBadge(CelestialBody system)
     {
         DeltaVReferenceProfile profile = DeltaVProfileCatalog.ResolveForSystem(system);
+        // With no profile, the badge shows an estimate label.
         if (profile == null)
             return "  •  PROFIL ESTIMÉ";
-        // With no profile, the badge shows an estimate label.
         return profile.ValuesEncoded ? "  •  PROFIL RÉFÉRENCE" : "  •  CARTE OFFICIELLE DÉTECTÉE";
     }
 

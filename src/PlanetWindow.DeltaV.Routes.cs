@@ -56,7 +56,7 @@ namespace PlanetFocus
         private float CalculateDeltaVMapFitZoom(Rect viewport,Texture2D texture)
         {
             if (texture==null||texture.width<=0||texture.height<=0) return 1f;
-            float zx=(viewport.width-18f)/(float)texture.width, zy=(viewport.height-18f)/(float)texture.height;
+            float zx=(viewport.width-18f)/texture.width, zy=(viewport.height-18f)/texture.height;
             return Mathf.Clamp(Mathf.Min(zx,zy),0.1f,2.5f);
         }
         private float CalculateDeltaVMapFitZoom(Rect viewport,Texture2D texture,Rect sourceUv)
@@ -179,8 +179,8 @@ namespace PlanetFocus
             HandleDeltaVRouteCanvasNavigation(viewport);
             deltaVMapZoomByView[currentViewKey]=deltaVMapZoom;
             deltaVMapPanByView[currentViewKey]=deltaVMapPan;
-            float sourceWidth=(float)texture.width*sourceUv.width;
-            float sourceHeight=(float)texture.height*sourceUv.height;
+            float sourceWidth=texture.width*sourceUv.width;
+            float sourceHeight=texture.height*sourceUv.height;
             float width=sourceWidth*deltaVMapZoom;
             float height=sourceHeight*deltaVMapZoom;
             // The pan is in source-pixel units and is scaled by the zoom, so the same map point
@@ -484,7 +484,7 @@ namespace PlanetFocus
             List<CelestialBody> children=GetExplorerCachedDirectChildren(parent,false);
             // Sorts the list in place. If it is the cached instance, the cache becomes reordered
             // too.
-            children.Sort(new Comparison<CelestialBody>(CompareExplorerBodiesByOrbit));
+            children.Sort(CompareExplorerBodiesByOrbit);
             foreach (CelestialBody child in children)
             {
                 if (child==null) continue;

@@ -689,9 +689,8 @@ namespace PlanetFocus
             GUILayout.EndScrollView();
 
             GUILayout.Space(5f);
-            string _;
-            // Bodies flagged as technical have focus disabled. The reason string is not used here.
-            bool isTechnicalBody = IsHighConfidenceTechnicalBody(body, out _);
+            // Bodies flagged as technical have focus disabled.
+            bool isTechnicalBody = IsHighConfidenceTechnicalBody(body);
             GUI.enabled = !isTechnicalBody;
             if (GUILayout.Button("FOCUS SUR " + body.bodyName.ToUpperInvariant(), PlanetFocusTheme.SelectedBodyButton, GUILayout.Height(28f)))
             {
@@ -832,8 +831,7 @@ namespace PlanetFocus
             // The inner area is the fixed panel height minus the style padding, never below 40 px.
             float tableScrollHeight = Mathf.Max(40f, adaptiveHeight - chromeHeight);
             GUILayout.BeginVertical(PlanetFocusTheme.ListPanel, GUILayout.Height(adaptiveHeight), GUILayout.MinHeight(adaptiveHeight), GUILayout.MaxHeight(adaptiveHeight), GUILayout.ExpandHeight(false));
-            bool favoriteToolbarVisible = ShouldDrawFavoriteToolbar();
-            if (favoriteToolbarVisible)
+            if (ShouldDrawFavoriteToolbar())
             {
                 DrawFavoriteStickyToolbar();
                 // The favourites toolbar takes 49 px from the list area, again floored at 40.

@@ -455,8 +455,7 @@ namespace PlanetFocus
                 explorerVisualPulse = 0f;
                 explorerVisualPulseTarget = 1f;
             }
-            float dt = Time.unscaledDeltaTime;
-            explorerVisualPulse = Mathf.MoveTowards(explorerVisualPulse, explorerVisualPulseTarget, dt * 2.6f);
+            explorerVisualPulse = Mathf.MoveTowards(explorerVisualPulse, explorerVisualPulseTarget, Time.unscaledDeltaTime * 2.6f);
             // The 0.999 threshold turns the pulse back down once it is effectively at the peak, so
             // it does not stick at 1.
             if (explorerVisualPulse >= 0.999f) explorerVisualPulseTarget = 0f;

@@ -23,7 +23,7 @@ namespace PlanetFocus
 
             Rect area = new Rect(canvasRect.x + 12f, canvasRect.y + 12f, canvasRect.width - 24f, canvasRect.height - 24f);
 
-            Vector2 center = new Vector2(area.center.x, area.center.y) + explorerViewPan;
+            Vector2 center = area.center + explorerViewPan;
             List<CelestialBody> moons = GetDirectChildren(root, false);
             moons.Sort(CompareExplorerBodiesByOrbit);
 
@@ -36,8 +36,7 @@ namespace PlanetFocus
             float maxRadius = Mathf.Max(74f, viewMinDimension * 0.5f - 34f);
             float minRadius = 62f;
             float animationTime = GetExplorerAnimationTime();
-            Vector2 focusedContextOffset = GetExplorerContextCenterOffset(root, moons, minRadius, maxRadius, animationTime);
-            center += focusedContextOffset;
+            center += GetExplorerContextCenterOffset(root, moons, minRadius, maxRadius, animationTime);
 
             // Rings and sprites are drawn only on Repaint. Labels below run on every event, so
             // their rects and GUI.Label calls still take part in layout and input passes.
@@ -49,7 +48,7 @@ namespace PlanetFocus
                     // orbiters, i/(n-1) = 0, 0.25, 0.5, 0.75, 1 becomes 0, 0.5, 0.71, 0.87, 1. A
                     // lone orbiter uses 0.55, which gives about 0.74 of the way out. The Count-1
                     // divisor is never zero because Count==1 is handled first.
-                    float normalized = Mathf.Sqrt(Mathf.Clamp01(moons.Count == 1 ? 0.55f : (float)i / (float)(moons.Count - 1)));
+                    float normalized = Mathf.Sqrt(Mathf.Clamp01(moons.Count == 1 ? 0.55f : (float)i / (moons.Count - 1)));
                     // Rings are scaled by the orbit zoom after the lerp, so maxRadius only bounds
                     // the ring at zoom 1.
                     float radius = Mathf.Lerp(minRadius, maxRadius, normalized) * GetExplorerOrbitVisualZoom();
@@ -64,8 +63,7 @@ namespace PlanetFocus
                 {
                     // The marker is pushed out by the body's scaled size plus a pulsing gap, so it
                     // stays outside the sprite as the focus scale grows.
-                    float rootMarkerOffset = rootRenderedSize + 10f + explorerVisualPulse * 8f;
-                    DrawExplorerSelectionMarker(center, rootMarkerOffset);
+                    DrawExplorerSelectionMarker(center, rootRenderedSize + 10f + explorerVisualPulse * 8f);
                 }
                 DrawExplorerBodySprite(root, center, rootSize, true);
 
@@ -78,7 +76,7 @@ namespace PlanetFocus
 
                     // This must match the ring formula above exactly, or a body will not sit on
                     // its ring. Both loops use the same sorted index i.
-                    float normalized = Mathf.Sqrt(Mathf.Clamp01(moons.Count == 1 ? 0.55f : (float)i / (float)(moons.Count - 1)));
+                    float normalized = Mathf.Sqrt(Mathf.Clamp01(moons.Count == 1 ? 0.55f : (float)i / (moons.Count - 1)));
                     float radius = Mathf.Lerp(minRadius, maxRadius, normalized) * GetExplorerOrbitVisualZoom();
                     float angle = GetExplorerDisplayAngle(moon, animationTime, i, false);
                     Vector3 depthPoint = ProjectExplorerOrbitPoint(center, radius, angle);
@@ -92,8 +90,7 @@ namespace PlanetFocus
 
                     if (moon == explorerSelectedBody || moon == explorerContextBody)
                     {
-                        float moonMarkerOffset = moonRenderedSize + 10f + explorerVisualPulse * 6f;
-                        DrawExplorerSelectionMarker(moonCenter, moonMarkerOffset);
+                        DrawExplorerSelectionMarker(moonCenter, moonRenderedSize + 10f + explorerVisualPulse * 6f);
                     }
 
                     DrawExplorerBodySprite(moon, moonCenter, moonSize, false);
@@ -138,10 +135,9 @@ namespace PlanetFocus
                 // A delta of 3 gives exp(-0.225) ≈ 0.80 out, or 1.25 in.
                 float factor = Mathf.Exp(-current.delta.y * 0.075f);
                 explorerViewZoom = Mathf.Clamp(explorerViewZoom * factor, 0.55f, 6f);
-                Vector2 center = new Vector2(canvasRect.center.x, canvasRect.center.y);
                 // The cursor offset is measured from the panned centre, so the shift below pulls
                 // the view toward the point under the cursor.
-                Vector2 cursorOffset = current.mousePosition - center - explorerViewPan;
+                Vector2 cursorOffset = current.mousePosition - canvasRect.center - explorerViewPan;
                 // Only 35% of the full cursor-anchored correction is applied, which softens the
                 // zoom-to-cursor effect. The guard avoids dividing by a near-zero old zoom.
                 if (oldZoom > 0.001f) explorerViewPan -= cursorOffset * (explorerViewZoom / oldZoom - 1f) * 0.35f;
@@ -342,59 +338,59 @@ namespace PlanetFocus
             if (type == "OceanMoon") return 15f;
             return 14f;
         }
-	        private float GetExplorerAdaptiveHeroTargetPixels(CelestialBody body, bool root)
-	        {
-	            if (body == null) return 184f;
-	            string type = GetEffectiveBodyType(body);
-	            float viewport = Mathf.Clamp(explorerHeroViewportMinDimension, 180f, 620f);
+        private float GetExplorerAdaptiveHeroTargetPixels(CelestialBody body, bool root)
+        {
+            if (body == null) return 184f;
+            string type = GetEffectiveBodyType(body);
+            float viewport = Mathf.Clamp(explorerHeroViewportMinDimension, 180f, 620f);
 
-	            // Les valeurs de catégorie donnent l'identité visuelle,
-	            // l'espace réel du focus ajuste finement la place disponible.
-	            float fillRatio = 0.6f;
-	            if (SpecialBodyDetector.IsBlackHole(body)) fillRatio = 0.57f;
-	            else if (type == "Star") fillRatio = 0.59f;
-	            else if (type == "GasGiant") fillRatio = 0.64f;
-	            else if (type == "OceanPlanet" || type == "RockyPlanet") fillRatio = 0.62f;
-	            else if (type == "OceanMoon") fillRatio = 0.59f;
-	            else fillRatio = 0.57f;
+            // Les valeurs de catégorie donnent l'identité visuelle,
+            // l'espace réel du focus ajuste finement la place disponible.
+            float fillRatio = 0.6f;
+            if (SpecialBodyDetector.IsBlackHole(body)) fillRatio = 0.57f;
+            else if (type == "Star") fillRatio = 0.59f;
+            else if (type == "GasGiant") fillRatio = 0.64f;
+            else if (type == "OceanPlanet" || type == "RockyPlanet") fillRatio = 0.62f;
+            else if (type == "OceanMoon") fillRatio = 0.59f;
+            else fillRatio = 0.57f;
 
-	            List<CelestialBody> visibleChildren = GetDirectChildren(body, false);
-	            // Each child takes 0.008 of fill, bounded to 0.012..0.055, to leave room for
-	            // rings. A body with no children gets 0.025 more.
-	            if (visibleChildren != null && visibleChildren.Count > 0)
-	                fillRatio -= Mathf.Clamp(visibleChildren.Count * 0.008f, 0.012f, 0.055f);
-	            else
-	                fillRatio += 0.025f;
-	            if (root) fillRatio -= 0.015f;
+            List<CelestialBody> visibleChildren = GetDirectChildren(body, false);
+            // Each child takes 0.008 of fill, bounded to 0.012..0.055, to leave room for
+            // rings. A body with no children gets 0.025 more.
+            if (visibleChildren != null && visibleChildren.Count > 0)
+                fillRatio -= Mathf.Clamp(visibleChildren.Count * 0.008f, 0.012f, 0.055f);
+            else
+                fillRatio += 0.025f;
+            if (root) fillRatio -= 0.015f;
 
-	            // Whatever the category, child count or root state, the target size ends up
-	            // between 156 and 268 px.
-	            return Mathf.Clamp(viewport * fillRatio, 156f, 268f);
-	        }
+            // Whatever the category, child count or root state, the target size ends up
+            // between 156 and 268 px.
+            return Mathf.Clamp(viewport * fillRatio, 156f, 268f);
+        }
 
-	        private float GetExplorerFocusedBodyScale(CelestialBody body, bool root)
-	        {
-	            // Seuls le planet focus principal et sa vue contextuelle
-	            // restent protagonistes. Le préavant-plan est réservé au focus contextuel.
-	            if (body == null) return 1f;
-	            if (body == explorerContextBody)
-	            {
-	                float targetPixels = GetExplorerAdaptiveHeroTargetPixels(body, root);
-	                float baseSize = root ? 44f : GetExplorerBodyDisplaySize(body, false);
-	                // This is the multiplier that would bring the base size up to the target. For
-	                // example, 184/44 ≈ 4.18. It is never below 1, so the focus never shrinks.
-	                float fittedScale = Mathf.Max(1f, targetPixels / Mathf.Max(baseSize, 1f));
-	                // Growth starts only above zoom 0.75. The 1.12 exponent makes it ramp slowly
-	                // at first, and the result is capped at 16×.
-	                float zoomProgress = Mathf.InverseLerp(0.75f, 6f, explorerViewZoom);
-	                zoomProgress = Mathf.Pow(Mathf.Clamp01(zoomProgress), 1.12f);
-	                return Mathf.Min(Mathf.Lerp(1f, fittedScale, zoomProgress), 16f);
-	            }
-	            // A selected non-root body gets a mild 1.18 boost. The context body takes the
-	            // branch above first.
-	            if (!root && body == explorerSelectedBody) return 1.18f;
-	            return 1f;
-	        }
+        private float GetExplorerFocusedBodyScale(CelestialBody body, bool root)
+        {
+            // Seuls le planet focus principal et sa vue contextuelle
+            // restent protagonistes. Le préavant-plan est réservé au focus contextuel.
+            if (body == null) return 1f;
+            if (body == explorerContextBody)
+            {
+                float targetPixels = GetExplorerAdaptiveHeroTargetPixels(body, root);
+                float baseSize = root ? 44f : GetExplorerBodyDisplaySize(body, false);
+                // This is the multiplier that would bring the base size up to the target. For
+                // example, 184/44 ≈ 4.18. It is never below 1, so the focus never shrinks.
+                float fittedScale = Mathf.Max(1f, targetPixels / Mathf.Max(baseSize, 1f));
+                // Growth starts only above zoom 0.75. The 1.12 exponent makes it ramp slowly
+                // at first, and the result is capped at 16×.
+                float zoomProgress = Mathf.InverseLerp(0.75f, 6f, explorerViewZoom);
+                zoomProgress = Mathf.Pow(Mathf.Clamp01(zoomProgress), 1.12f);
+                return Mathf.Min(Mathf.Lerp(1f, fittedScale, zoomProgress), 16f);
+            }
+            // A selected non-root body gets a mild 1.18 boost. The context body takes the
+            // branch above first.
+            if (!root && body == explorerSelectedBody) return 1.18f;
+            return 1f;
+        }
 
         private void DrawExplorerBodySprite(CelestialBody body, Vector2 position, float size, bool root)
         {

@@ -56,7 +56,7 @@ namespace PlanetFocus
             {
                 foreach (CelestialBody sibling in bodies)
                 {
-                    if (!(sibling == null) && !(sibling == body) && !(sibling.referenceBody != body.referenceBody) && sibling.orbit != null)
+                    if (sibling != null && sibling != body && sibling.referenceBody == body.referenceBody && sibling.orbit != null)
                     {
                         // Axis tolerance is relative with a floor of 1 m: for a 13,600,000 m axis
                         // it is max(1, 0.136) = 1 m; for 1E12 m it is 10,000 m.
@@ -67,7 +67,7 @@ namespace PlanetFocus
                         double inclinationDelta = Math.Abs(body.orbit.inclination - sibling.orbit.inclination);
                         // Eccentricity and inclination must both match within 1E-6 as well; the
                         // first qualifying sibling in list order is the one named in the reason.
-                        if (axisDelta <= axisTolerance && eccentricityDelta <= 9.9999999999999995E-07 && inclinationDelta <= 9.9999999999999995E-07)
+                        if (axisDelta <= axisTolerance && eccentricityDelta <= 1E-06 && inclinationDelta <= 1E-06)
                         {
                             reason = "NoSurface+NoPQS+NoAtmo+Children=" + childCount + "+CoOrbitalSibling=" + sibling.bodyName + "+AxisDelta=" + axisDelta;
                             return true;
@@ -136,8 +136,7 @@ namespace PlanetFocus
                 // The switch keys must match the strings returned by GetEffectiveBodyType and the
                 // BodyCategory names; anything else, including a renamed category, falls into the
                 // unknown count.
-                string effectiveBodyType = GetEffectiveBodyType(body);
-                switch (effectiveBodyType)
+                switch (GetEffectiveBodyType(body))
                 {
                     case "Star":
                         starCount++;
@@ -436,7 +435,7 @@ namespace PlanetFocus
             // saved width is kept so it can be restored when they close.
             Rect savedRect = new Rect(windowRect.x, windowRect.y, settingsOpen ? Config.WindowRect.width : windowRect.width, NormalWindowHeight);
             windowRectSavePending = false;
-            if (!(savedRect == Config.WindowRect))
+            if (savedRect != Config.WindowRect)
             {
                 Config.WindowRect = savedRect;
                 Config.Save();
@@ -605,7 +604,7 @@ namespace PlanetFocus
 
         private void DrawRaccoonIcon()
         {
-            if (!(PlanetFocusTheme.RaccoonTexture == null))
+            if (PlanetFocusTheme.RaccoonTexture != null)
             {
                 Rect rect = new Rect(RaccoonLeft, RaccoonTop, RaccoonSize, RaccoonSize);
                 bool hovered = rect.Contains(Event.current.mousePosition);

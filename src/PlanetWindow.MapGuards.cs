@@ -140,7 +140,7 @@ namespace PlanetFocus
             public string Detail;
         }
 
-private void UpdateMapNativeHoverGuard()
+        private void UpdateMapNativeHoverGuard()
         {
             // Never change the native hover guard while the window is being dragged.
             if (windowDragActive)
@@ -365,11 +365,11 @@ private void UpdateMapNativeHoverGuard()
         }
 
 
-/// <summary>
-/// Covers every surface of this window: the main window, plus the explorer and legend popups only
-/// while they are open.
-/// </summary>
-private bool IsMouseOverAnyPlanetFocusSurface(Vector2 mouseGui)
+        /// <summary>
+        /// Covers every surface of this window: the main window, plus the explorer and legend popups only
+        /// while they are open.
+        /// </summary>
+        private bool IsMouseOverAnyPlanetFocusSurface(Vector2 mouseGui)
         {
             if (windowRect.Contains(mouseGui))
                 return true;
@@ -459,8 +459,7 @@ private bool IsMouseOverAnyPlanetFocusSurface(Vector2 mouseGui)
                 return;
             }
 
-            // The only difference from the following check is the log; both return without
-            // enabling.
+            // Enabling waits until the cursor is over the window.
             if (!overPlanetFocus && !mapInputGuardActive)
                 return;
 

@@ -521,7 +521,7 @@ namespace PlanetFocus
             }
 
             GUI.enabled = previousEnabled;
-            GUILayout.Label(children.Count.ToString() + (children.Count == 1 ? " SAT." : " SAT."), PlanetFocusTheme.Footer, GUILayout.Width(62), GUILayout.Height(22));
+            GUILayout.Label(children.Count.ToString() + " SAT.", PlanetFocusTheme.Footer, GUILayout.Width(62), GUILayout.Height(22));
 
             GUI.enabled = CanNavigateHistoryForward();
             if (GUILayout.Button("▶", PlanetFocusTheme.BodyButton, GUILayout.Width(34), GUILayout.Height(22)))

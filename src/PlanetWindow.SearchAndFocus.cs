@@ -671,7 +671,7 @@ namespace PlanetFocus
                 bool wasTargeted = IsCurrentTarget(body);
 
                 FlightGlobals.fetch.SetVesselTarget(
-                    wasTargeted ? (ITargetable)null : (ITargetable)body,
+                    wasTargeted ? null : (ITargetable)body,
                     false
                 );
 

@@ -134,7 +134,6 @@ namespace PlanetFocus
                                     actualRadialDirection,
                                     desiredRadialDirection);
 
-                                Quaternion current = pivot.rotation;
                                 // The rotation is pre-multiplied, so it acts in world space. It
                                 // turns the pivot so the camera's current offset would line up
                                 // with the vessel's radial direction, while keeping the rest of
@@ -142,7 +141,7 @@ namespace PlanetFocus
                                 Quaternion desiredRotation =
                                     Quaternion.FromToRotation(
                                         actualRadialDirection,
-                                        desiredRadialDirection) * current;
+                                        desiredRadialDirection) * pivot.rotation;
 
                                 // Keep azimuth stable while using a fixed, moderate
                                 // pitch above the vessel.
@@ -546,8 +545,7 @@ namespace PlanetFocus
         /// </summary>
         private DaySideLightResolution ResolveDaySideLight(CelestialBody body)
         {
-            DaySideLightResolution result;
-            result = new DaySideLightResolution();
+            DaySideLightResolution result = new DaySideLightResolution();
             result.Valid = false;
             result.SourceName = "None";
             result.Method = "None";
@@ -755,7 +753,7 @@ namespace PlanetFocus
 
             cameraRadialDirectionUnity.Normalize();
 
-            Vector3 incomingDirectionUnity = (Vector3)resolved.IncomingDirection;
+            Vector3 incomingDirectionUnity = resolved.IncomingDirection;
             if (incomingDirectionUnity.sqrMagnitude <= 1.0e-6f)
             {
                 return;
@@ -880,29 +878,23 @@ namespace PlanetFocus
                 }
 
                 string valueText = "Unread";
-                Vector4 vectorValue = Vector4.zero;
-                Color colorValue = Color.clear;
-                float floatValue = 0.0f;
 
                 // This diagnostic only reads shader properties; assets are never rewritten.
                 try
                 {
-                    vectorValue = material.GetVector(propertyName);
-                    valueText = "Vector=" + vectorValue.ToString("R");
+                    valueText = "Vector=" + material.GetVector(propertyName).ToString("R");
                 }
                 catch
                 {
                     try
                     {
-                        colorValue = material.GetColor(propertyName);
-                        valueText = "Color=" + colorValue.ToString();
+                        valueText = "Color=" + material.GetColor(propertyName).ToString();
                     }
                     catch
                     {
                         try
                         {
-                            floatValue = material.GetFloat(propertyName);
-                            valueText = "Float=" + floatValue.ToString();
+                            valueText = "Float=" + material.GetFloat(propertyName).ToString();
                         }
                         catch
                         {

@@ -363,8 +363,7 @@ namespace PlanetFocus
         /// </summary>
         private Vector2 GetLogicalEventMousePosition(Vector2 rawGuiPosition)
         {
-            float scale = GetEffectiveUiScale();
-            return rawGuiPosition / scale;
+            return rawGuiPosition / GetEffectiveUiScale();
         }
 
         /// <summary>
