@@ -954,7 +954,7 @@ namespace PlanetFocus
 
             // While a delta-v route pick is armed in explorer mode 2, a click chooses a route body
             // instead of moving focus.
-            if (explorerOpen && explorerAtlasMode == 2 && deltaVRoutePickArmed)
+            if (explorerOpen && explorerMode == 2 && deltaVRoutePickArmed)
             {
                 SelectDeltaVRouteBody(body);
                 return;
@@ -1131,7 +1131,7 @@ namespace PlanetFocus
                     canvasRect.y + 14f,
                     canvasRect.width - 32f,
                     22f),
-                explorerAtlasMode == 0 ? "ATLAS" : "GALAXIE",
+                explorerMode == 0 ? "ATLAS" : "GALAXIE",
                 PlanetFocusTheme.ExplorerTitle);
 
             GUI.Label(

@@ -304,7 +304,7 @@ namespace PlanetFocus
                 // This only switches the panel state to the atlas view for the chosen system. The
                 // early return stops this frame from drawing the map with state that has just been
                 // replaced.
-                explorerAtlasMode = 0;
+                explorerMode = 0;
                 explorerContextBody = selectedSystem;
                 explorerSelectedBody = selectedSystem;
                 explorerAtlasScroll = Vector2.zero;

@@ -38,7 +38,7 @@ namespace PlanetFocus
 
             GUI.Label(
                 new Rect(titleBar.x + 12f, titleBar.y + 4f, titleBar.width - 52f, 28f),
-                explorerAtlasMode == 0 ? "EXPLORATEUR • ATLAS" : (explorerAtlasMode == 1 ? "EXPLORATEUR • GALAXIE" : "EXPLORATEUR • Δv MAP"),
+                explorerMode == 0 ? "EXPLORATEUR • ATLAS" : (explorerMode == 1 ? "EXPLORATEUR • GALAXIE" : "EXPLORATEUR • Δv MAP"),
                 PlanetFocusTheme.ExplorerTitle);
 
             Rect closeRect = new Rect(
@@ -135,9 +135,9 @@ namespace PlanetFocus
             // from (0, 0).
             GUI.BeginGroup(contentRect);
             Rect localContent = new Rect(0, 0, contentRect.width, contentRect.height);
-            if (explorerAtlasMode == 0)
+            if (explorerMode == 0)
                 DrawExplorerAtlasView(localContent, systems);
-            else if (explorerAtlasMode == 1)
+            else if (explorerMode == 1)
                 DrawExplorerGalaxyView(localContent, systems);
             else
                 DrawExplorerDeltaVMapView(localContent, systems);
@@ -183,12 +183,12 @@ namespace PlanetFocus
             Rect atlasButton = new Rect(rect.x + 7f, rect.y + 5f, buttonW, 24f);
             Rect galaxyButton = new Rect(atlasButton.xMax + 5f, atlasButton.y, buttonW, 24f);
 
-            GUIStyle atlasStyle = explorerAtlasMode == 0 ? PlanetFocusTheme.ExplorerToggleOn : PlanetFocusTheme.ExplorerButton;
-            GUIStyle galaxyStyle = explorerAtlasMode == 1 ? PlanetFocusTheme.ExplorerToggleOn : PlanetFocusTheme.ExplorerButton;
+            GUIStyle atlasStyle = explorerMode == 0 ? PlanetFocusTheme.ExplorerToggleOn : PlanetFocusTheme.ExplorerButton;
+            GUIStyle galaxyStyle = explorerMode == 1 ? PlanetFocusTheme.ExplorerToggleOn : PlanetFocusTheme.ExplorerButton;
 
             if (GUI.Button(atlasButton, "ATLAS", atlasStyle))
             {
-                explorerAtlasMode = 0;
+                explorerMode = 0;
                 explorerModeTransitionStartedAt = Time.realtimeSinceStartup;
                 lastAction = "ExplorerAtlas";
                 WritePlanetFocusLog("EXPLORER_MODE | Atlas");
@@ -196,7 +196,7 @@ namespace PlanetFocus
 
             if (GUI.Button(galaxyButton, "GALAXIE", galaxyStyle))
             {
-                explorerAtlasMode = 1;
+                explorerMode = 1;
                 explorerModeTransitionStartedAt = Time.realtimeSinceStartup;
                 lastAction = "ExplorerGalaxy";
                 WritePlanetFocusLog("EXPLORER_MODE | Galaxy");
@@ -288,7 +288,7 @@ namespace PlanetFocus
             {
                 // Switching to the Δv view resets its scroll and asks for an automatic framing.
                 // The return skips the rest of the atlas layout, which is no longer shown.
-                explorerAtlasMode = 2;
+                explorerMode = 2;
                 explorerDeltaVScroll = Vector2.zero;
                 deltaVMapAutoFramePending = true;
                 lastAction = "ExplorerDeltaVMap";
@@ -649,7 +649,7 @@ namespace PlanetFocus
 
             if (GUI.Button(new Rect(header.xMax - 112f, header.y + 3f, 108f, 24f), "RETOUR ATLAS", PlanetFocusTheme.ExplorerButton))
             {
-                explorerAtlasMode = 0;
+                explorerMode = 0;
                 explorerAtlasScroll = Vector2.zero;
                 lastAction = "ExplorerDeltaVReturnAtlas";
                 WritePlanetFocusLog("EXPLORER_MODE | Atlas | From=DeltaVMap");

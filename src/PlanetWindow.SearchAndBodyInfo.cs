@@ -663,7 +663,7 @@ namespace PlanetFocus
         private float GetExplorerPopupWidth()
         {
             float logicalWidth = GetLogicalScreenWidth();
-            float desiredWidth = explorerAtlasMode == 2
+            float desiredWidth = explorerMode == 2
                 ? (deltaVWorkspaceExpanded ? DeltaVExpandedWidth : DeltaVWorkspaceWidth)
                 : ExplorerPopupWidth;
             // Room to the right of the main window, less the 4-pixel gap and a 12-pixel margin.
@@ -689,7 +689,7 @@ namespace PlanetFocus
             float logicalHeight = GetLogicalScreenHeight();
 
             // Every mode except 2 matches the main window's height, so the popup lines up with it.
-            if (explorerAtlasMode != 2)
+            if (explorerMode != 2)
             {
                 return windowRect.height;
             }
@@ -722,7 +722,7 @@ namespace PlanetFocus
 
             // A workspace taller than the main window is centred on it vertically and then clamped
             // inside the screen.
-            if (explorerAtlasMode == 2 && popupHeight > windowRect.height)
+            if (explorerMode == 2 && popupHeight > windowRect.height)
             {
                 top = windowRect.center.y - (popupHeight * 0.5f);
             }

@@ -457,7 +457,7 @@ namespace PlanetFocus
             if (!explorerOpen) return;
             // Auto-routing applies only while the explorer is open in atlas mode 2 and no manual
             // route pick is armed. Focusing the craft's own body leaves the route unchanged.
-            if (explorerAtlasMode != 2) return;
+            if (explorerMode != 2) return;
 
             CelestialBody activeBody = GetActiveVesselNavigationBody();
             if (activeBody == null || activeBody == focusedBody)

@@ -166,7 +166,7 @@ namespace PlanetFocus
         private bool explorerMapCameraSuppressed;
         private float explorerPauseStartedAt;
         private float explorerAccumulatedPauseTime;
-        private int explorerAtlasMode;
+        private int explorerMode;
         private CelestialBody deltaVRouteStart;
         private CelestialBody deltaVRouteEnd;
         private bool deltaVRoutePickArmed;
